@@ -1,0 +1,25 @@
+using System.Collections.Generic;
+using SoftReferenceableAssets;
+using UnityEngine;
+using VikingClimate.Configuration;
+using VikingClimate.Core;
+using VikingClimate.Features.Atmospherics;
+using VikingClimate.Features.Temperature;
+using VikingClimate.Features.Temperature.Energy;
+using VikingClimate.Features.Temperature.Graph;
+using VikingClimate.Features.Temperature.Services;
+using VikingLib.StatusEffects;
+
+namespace VikingClimate.Features.Temperature
+{
+    public class DwellingComfortInfo
+    {
+        /// <summary>
+        /// A fresh instance starts at comfort 1 with no contributing items.
+        /// </summary>
+        public int TotalComfort { get; set; } = 1;
+        public bool InShelter { get; set; }
+        public List<(string Name, int Value, string Group)> ContributingItems { get; } = new List<(string, int, string)>();
+        public int RedundantCount { get; set; }
+    }
+}
