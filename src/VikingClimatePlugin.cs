@@ -5,7 +5,6 @@ using BepInEx.Bootstrap;
 using BepInEx.Logging;
 using HarmonyLib;
 using Jotunn.Managers;
-using Jotunn.Utils;
 using VikingClimate.Configuration;
 using VikingClimate.Core;
 using VikingClimate.Features.Temperature;

@@ -3,29 +3,6 @@ using BepInEx.Configuration;
 namespace VikingClimate.Configuration
 {
     /// <summary>
-    /// Controls how a config entry is displayed in ConfigurationManager.
-    /// Prefer using the BindSynced extension method instead of setting this manually.
-    /// </summary>
-    public class ConfigurationManagerAttributes
-    {
-        /// <summary>
-        /// Every field is nullable or a reference type. Null means unset, so only the fields a
-        /// caller assigns take effect. The field names are matched by name, so renaming one drops
-        /// that setting.
-        /// </summary>
-        public bool? Browsable;
-        public string Category;
-        public bool? DefaultValue;
-        public bool? HideDefaultButton;
-        public bool? HideSettingName;
-        public string Description;
-        public int? Order;
-        public bool? ReadOnly;
-        public bool? IsAdvanced;
-        public bool? IsAdminOnly;
-    }
-
-    /// <summary>
     /// Extension methods for BepInEx ConfigFile to streamline config binding.
     /// </summary>
     internal static class ConfigExtensions

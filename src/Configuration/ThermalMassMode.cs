@@ -1,6 +1,4 @@
 using BepInEx.Configuration;
-using Jotunn.Configs;
-using Jotunn.Entities;
 using Jotunn.Managers;
 using UnityEngine;
 using VikingClimate.Core;

@@ -115,7 +115,7 @@ namespace VikingClimate.Core
                 var bedPos = nearestBed.transform.position;
                 // The structure temperature is only used in Full thermal mode. In any other mode a
                 // bed spawn gets the same outdoor ambient as a stone spawn.
-                if (Configuration.ModConfig.ThermalMassSimulationMode.Value == Features.Temperature.ThermalMassMode.Full)
+                if (Configuration.ModConfig.ThermalMassSimulationMode.Value == Configuration.ThermalMassMode.StructuralGraph)
                 {
                     // The scan runs before the average query, seeded with the outdoor ambient, and
                     // both use the bed position. A NaN average falls back to defaultStart.

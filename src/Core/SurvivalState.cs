@@ -34,7 +34,7 @@ namespace VikingClimate.Core
         /// <summary>
         /// Breakdown of contributions to the current BodyWarmth target.
         /// </summary>
-        public AmbientThermalBreakdown Breakdown = null;
+        public AmbientThermalBreakdown Breakdown = default;
 
         /// <summary>
         /// Current insulation rating from equipped gear.

@@ -81,7 +81,7 @@ namespace VikingClimate.Patches
             SurvivalManager.OnPlayerSave(__instance);
 
             // The graph nodes are only synced to ZDOs in AreaGraph mode.
-            if (ModConfig.ModEnabled.Value && ModConfig.ThermalMassSimulationMode.Value == ModConfig.ThermalSimMode.AreaGraph)
+            if (ModConfig.ModEnabled.Value && ModConfig.ThermalMassSimulationMode.Value == ThermalMassMode.StructuralGraph)
             {
                 VikingClimate.Features.Temperature.ThermalGraphManager.Instance.SyncAllNodesToZdo();
             }

@@ -24,7 +24,7 @@ namespace VikingClimate.Patches
         [HarmonyPostfix]
         private static void OnDoorStateChanged()
         {
-            if (ModConfig.ModEnabled.Value && ModConfig.ThermalMassSimulationMode.Value == ModConfig.ThermalSimMode.AreaGraph)
+            if (ModConfig.ModEnabled.Value && ModConfig.ThermalMassSimulationMode.Value == ThermalMassMode.StructuralGraph)
             {
                 VikingClimate.Features.Temperature.ThermalGraphManager.Instance.WakeCycle(StructuralWakeTicks);
             }
@@ -38,7 +38,7 @@ namespace VikingClimate.Patches
         [HarmonyPostfix]
         private static void OnPiecePlaced(Piece __instance)
         {
-            if (ModConfig.ModEnabled.Value && ModConfig.ThermalMassSimulationMode.Value == ModConfig.ThermalSimMode.AreaGraph)
+            if (ModConfig.ModEnabled.Value && ModConfig.ThermalMassSimulationMode.Value == ThermalMassMode.StructuralGraph)
             {
                 if (__instance == null)
                 {
@@ -51,7 +51,7 @@ namespace VikingClimate.Patches
                 float spaceTemp = VikingClimate.Core.SurvivalManager.CurrentState.AmbientTemperature;
                 // Seeding the node at the current ambient lets it start level with the space
                 // around it.
-                VikingClimate.Features.Temperature.ThermalGraphManager.Instance.RegisterPiece(__instance, spaceTemp, immediateWake: true);
+                VikingClimate.Features.Temperature.ThermalGraphManager.Instance.RegisterPiece(__instance, spaceTemp, wakeCycle: true);
             }
         }
 
@@ -64,7 +64,7 @@ namespace VikingClimate.Patches
         {
             // Piece.OnPlaced handles registration for every placement. This patch only adds a
             // build wake for the local player's own placements.
-            if (!ModConfig.ModEnabled.Value || ModConfig.ThermalMassSimulationMode.Value != ModConfig.ThermalSimMode.AreaGraph)
+            if (!ModConfig.ModEnabled.Value || ModConfig.ThermalMassSimulationMode.Value != ThermalMassMode.StructuralGraph)
             {
                 return;
             }
@@ -85,7 +85,7 @@ namespace VikingClimate.Patches
         [HarmonyPostfix]
         private static void OnWearNTearDestroyed(WearNTear __instance)
         {
-            if (ModConfig.ModEnabled.Value && ModConfig.ThermalMassSimulationMode.Value == ModConfig.ThermalSimMode.AreaGraph)
+            if (ModConfig.ModEnabled.Value && ModConfig.ThermalMassSimulationMode.Value == ThermalMassMode.StructuralGraph)
             {
                 if (__instance == null)
                 {
@@ -110,7 +110,7 @@ namespace VikingClimate.Patches
         [HarmonyPostfix]
         private static void OnFireplaceStateChanged(Fireplace __instance)
         {
-            if (ModConfig.ModEnabled.Value && ModConfig.ThermalMassSimulationMode.Value == ModConfig.ThermalSimMode.AreaGraph)
+            if (ModConfig.ModEnabled.Value && ModConfig.ThermalMassSimulationMode.Value == ThermalMassMode.StructuralGraph)
             {
                 if (__instance == null)
                 {
@@ -132,7 +132,7 @@ namespace VikingClimate.Patches
         [HarmonyPostfix]
         private static void OnPlayerTeleported(Player __instance, bool __result)
         {
-            if (!ModConfig.ModEnabled.Value || ModConfig.ThermalMassSimulationMode.Value != ModConfig.ThermalSimMode.AreaGraph)
+            if (!ModConfig.ModEnabled.Value || ModConfig.ThermalMassSimulationMode.Value != ThermalMassMode.StructuralGraph)
             {
                 return;
             }

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using UnityEngine;
-using VikingClimate.Features.HeatSweat;
 using VikingClimate.Features.Temperature.Services;
 
 namespace VikingClimate.Features.Temperature

@@ -190,7 +190,7 @@ public static class AmbientTemperatureCalculator
         float season = breakdown.SeasonDelta;
 
         // Hybrid Outdoor Settlement Simulation
-        if (!inDungeon && ModConfig.ThermalMassSimulationMode.Value == ThermalMassMode.Hybrid)
+        if (!inDungeon && ModConfig.ThermalMassSimulationMode.Value == ThermalMassMode.StructuralGraph)
         {
             float shelter = GetGroundBiomeOffset(biomeBase);
             // Ground temperature keeps half the altitude and season terms. Time of day and weather

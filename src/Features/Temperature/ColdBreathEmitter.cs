@@ -1,7 +1,6 @@
 using System;
 using HarmonyLib;
 using Jotunn.Managers;
-using Jotunn.Utils;
 using UnityEngine;
 using VikingClimate.Configuration;
 using VikingClimate.Core;

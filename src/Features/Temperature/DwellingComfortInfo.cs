@@ -1,12 +1,8 @@
 using System.Collections.Generic;
-using SoftReferenceableAssets;
 using UnityEngine;
 using VikingClimate.Configuration;
 using VikingClimate.Core;
-using VikingClimate.Features.Atmospherics;
 using VikingClimate.Features.Temperature;
-using VikingClimate.Features.Temperature.Energy;
-using VikingClimate.Features.Temperature.Graph;
 using VikingClimate.Features.Temperature.Services;
 using VikingLib.StatusEffects;
 

@@ -5,7 +5,6 @@ using UnityEngine;
 using VikingClimate.Configuration;
 using VikingClimate.Core;
 using VikingLib.StatusEffects;
-using Jotunn.Utils;
 
 namespace VikingClimate.Features.Temperature
 {

@@ -3,6 +3,7 @@ using HarmonyLib;
 using System;
 using System.Collections.Generic;
 using UnityEngine;
+using VikingClimate.Common;
 using VikingClimate.Configuration;
 using VikingClimate.Core;
 using VikingClimate.Features.Temperature.Services;
@@ -182,7 +183,7 @@ namespace VikingClimate.Features.Temperature
                 {
                     // Leaving Graph mode drops all state. Update does nothing outside Graph mode,
                     // and the empty node map forces a rescan on return.
-                    if (ModConfig.ThermalMassSimulationMode.Value != ThermalSimMode.Graph)
+                    if (ModConfig.ThermalMassSimulationMode.Value != ThermalMassMode.StructuralGraph)
                     {
                         Clear();
                     }
@@ -284,7 +285,7 @@ namespace VikingClimate.Features.Temperature
         // ─── Main update ──────────────────────────────────────────────────────────
         public void Update(float dt, Player player, float ambientTemp)
         {
-            if (player == null || !ModConfig.ModEnabled.Value || ModConfig.ThermalMassSimulationMode.Value != ThermalSimMode.Graph) return;
+            if (player == null || !ModConfig.ModEnabled.Value || ModConfig.ThermalMassSimulationMode.Value != ThermalMassMode.StructuralGraph) return;
 
             m_lastAmbientTemp = ambientTemp;
             Vector3 center = player.transform.position;
@@ -541,9 +542,9 @@ namespace VikingClimate.Features.Temperature
                     {
                         OfflineThermalMode mode = (ModConfig.OfflineThermalBehavior != null)
                             ? ModConfig.OfflineThermalBehavior.Value
-                            : OfflineThermalMode.Ignore;
+                            : OfflineThermalMode.Freeze;
 
-                        if (mode == OfflineThermalMode.Ignore)
+                        if (mode == OfflineThermalMode.Freeze)
                         {
                             startTemp = savedTemp;
                         }

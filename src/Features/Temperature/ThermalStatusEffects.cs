@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using VikingLib.StatusEffects;
 using VikingLib.Stats;
-using VikingLib.Combat;
 using VikingClimate.Configuration;
 
 namespace VikingClimate.Features.Temperature
