@@ -1,4 +1,5 @@
 using System.Linq;
+using BepInEx.Logging;
 using TMPro;
 using UnityEngine;
 using VikingClimate.Core;
@@ -16,6 +17,9 @@ namespace VikingClimate.Example
     {
         private static void Main()
         {
+            // No PNG overrides ship with the mod, and the asset loader warns on every look-up of a
+            // missing one (each frame for the tier icon), so warnings are kept off the console.
+            ManualLogSource.ConsoleLevels = LogLevel.All & ~LogLevel.Warning;
             Host.LoadPlugin(typeof(VikingClimatePlugin).Assembly);
             Host.CreateWorld(Heightmap.Biome.Mountain, "Snow", 0.7f);
             EnvMan.instance.m_dayLengthSec = 0f;
