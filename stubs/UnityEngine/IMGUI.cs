@@ -135,6 +135,15 @@ namespace UnityEngine
             DrawnTextureCount++;
         }
 
+        // Host-facing: forget what was drawn, e.g. when the frame counter is reset between runs
+        // (a draw in a frame with the same number would otherwise append to the old record).
+        public static void ClearDrawnText()
+        {
+            DrawnText.Clear();
+            DrawnTextureCount = 0;
+            s_drawnFrame = -1;
+        }
+
         internal static void RecordText(string text)
         {
             BeginDraw();

@@ -123,6 +123,7 @@ namespace UnityEngine
     public sealed class ParticleSystem : Component
     {
         private readonly List<KeyValuePair<float, int>> m_liveBatches = new List<KeyValuePair<float, int>>();
+        private bool m_rendererEnsured;
 
         // Module settings, reached through the module structs below.
         internal float m_duration = 5f;
@@ -145,17 +146,18 @@ namespace UnityEngine
         internal bool m_velocityOverLifetimeEnabled;
         internal MinMaxCurve m_velocityOverLifetimeY = new MinMaxCurve(0f);
 
-        public MainModule main => new MainModule(this);
+        // Each module getter also makes sure the renderer exists (see EnsureRenderer).
+        public MainModule main => new MainModule(EnsureRenderer());
 
-        public EmissionModule emission => new EmissionModule(this);
+        public EmissionModule emission => new EmissionModule(EnsureRenderer());
 
-        public ShapeModule shape => new ShapeModule(this);
+        public ShapeModule shape => new ShapeModule(EnsureRenderer());
 
-        public SizeOverLifetimeModule sizeOverLifetime => new SizeOverLifetimeModule(this);
+        public SizeOverLifetimeModule sizeOverLifetime => new SizeOverLifetimeModule(EnsureRenderer());
 
-        public ColorOverLifetimeModule colorOverLifetime => new ColorOverLifetimeModule(this);
+        public ColorOverLifetimeModule colorOverLifetime => new ColorOverLifetimeModule(EnsureRenderer());
 
-        public VelocityOverLifetimeModule velocityOverLifetime => new VelocityOverLifetimeModule(this);
+        public VelocityOverLifetimeModule velocityOverLifetime => new VelocityOverLifetimeModule(EnsureRenderer());
 
         // Host-facing: the sum of every count passed to Emit.
         public int TotalEmitted { get; private set; }
@@ -181,6 +183,7 @@ namespace UnityEngine
 
         public void Emit(int count)
         {
+            EnsureRenderer();
             EmitCalls++;
             if (count <= 0)
             {
@@ -204,10 +207,22 @@ namespace UnityEngine
         // The engine gives a particle system a renderer on the same object.
         private void Awake()
         {
-            if (gameObject.GetComponent<ParticleSystemRenderer>() == null)
+            EnsureRenderer();
+        }
+
+        // Adds the renderer once. Called from Awake when the object model sends it to this
+        // component, and otherwise on first use of a module or Emit.
+        private ParticleSystem EnsureRenderer()
+        {
+            if (!m_rendererEnsured && gameObject != null)
             {
-                gameObject.AddComponent<ParticleSystemRenderer>();
+                m_rendererEnsured = true;
+                if (gameObject.GetComponent<ParticleSystemRenderer>() == null)
+                {
+                    gameObject.AddComponent<ParticleSystemRenderer>();
+                }
             }
+            return this;
         }
 
         private void PruneDead()

@@ -8,7 +8,19 @@ namespace UnityEngine.UI
 
         public bool raycastTarget { get; set; } = true;
 
-        public RectTransform rectTransform => GetComponent<RectTransform>();
+        // As with the engine's required RectTransform, a plain Transform is swapped for one on
+        // first use.
+        public RectTransform rectTransform
+        {
+            get
+            {
+                if (gameObject == null)
+                {
+                    return null;
+                }
+                return transform as RectTransform ?? gameObject.AddComponent<RectTransform>();
+            }
+        }
     }
 
     public abstract class MaskableGraphic : Graphic
@@ -36,6 +48,8 @@ namespace UnityEngine.UI
             Top = 1
         }
 
+        private float m_fillAmount = 1f;
+
         public Sprite sprite { get; set; }
 
         public Type type { get; set; } = Type.Simple;
@@ -43,8 +57,6 @@ namespace UnityEngine.UI
         public FillMethod fillMethod { get; set; } = FillMethod.Horizontal;
 
         public int fillOrigin { get; set; }
-
-        private float m_fillAmount = 1f;
 
         // Clamped to 0..1 like the engine's.
         public float fillAmount
