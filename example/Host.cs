@@ -90,11 +90,12 @@ namespace VikingClimate.Example
             BuildPiece("wood_wall_e", center + new Vector3(3f, 1.5f, 0f), new Vector3(0.2f, 3f, 6f), wood, builder);
             BuildPiece("wood_wall_w", center + new Vector3(-3f, 1.5f, 0f), new Vector3(0.2f, 3f, 6f), wood, builder);
 
-            Piece pit = BuildPiece("fire_pit", center + new Vector3(1.5f, 0.25f, 0f), new Vector3(1f, 0.5f, 1f), WearNTear.MaterialType.Stone, builder);
+            Piece pit = BuildPiece("fire_pit", center + new Vector3(1.5f, 0.25f, 0f), new Vector3(1f, 0.5f, 1f), WearNTear.MaterialType.Stone);
             pit.m_comfort = 1;
             pit.m_comfortGroup = Piece.ComfortGroup.Fire;
             Fireplace fire = pit.gameObject.AddComponent<Fireplace>();
             fire.m_infiniteFuel = true;
+            builder?.PlacePiece(pit, pit.transform.position, Quaternion.identity);
             return fire;
         }
 

@@ -40,6 +40,7 @@ namespace VikingClimate.Tests
             ThermalGraphManager.Instance.Clear();
             SurvivalManager.PendingDeathRespawn = false;
             SurvivalManager.CurrentState.BodyWarmth = 22f;
+            SurvivalManager.CurrentState.AmbientTemperature = 20f;
 
             Host.CreateWorld(biome, environment, dayFraction);
             EnvMan.instance.m_dayLengthSec = 0f;
