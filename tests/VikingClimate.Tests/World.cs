@@ -20,7 +20,8 @@ namespace VikingClimate.Tests
 
         public static Player Start(Heightmap.Biome biome = Heightmap.Biome.Meadows, string environment = "Clear", float dayFraction = 0.5f)
         {
-            if (Host.Plugin == null)
+            // Loaded once: a plugin destroyed by a test stays destroyed, as Awake must not run twice.
+            if ((object)Host.Plugin == null)
             {
                 Host.LoadPlugin(typeof(VikingClimatePlugin).Assembly);
             }
