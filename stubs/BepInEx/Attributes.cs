@@ -1,5 +1,5 @@
-// Stand-in for BepInEx 5's plugin attributes (BepInEx.BepInPlugin, BepInEx.BepInDependency): plain
-// metadata read by BaseUnityPlugin and available to the host; nothing enforces load order here.
+// Stand-in for BepInEx 5's plugin attributes (BepInEx.BepInPlugin, BepInEx.BepInDependency): the
+// plugin metadata read by BaseUnityPlugin; a dependency records nothing and no load order is enforced.
 using System;
 
 namespace BepInEx
@@ -30,11 +30,6 @@ namespace BepInEx
 
         public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
         {
-            this.DependencyGUID = DependencyGUID;
-            this.Flags = Flags;
         }
-
-        public string DependencyGUID { get; }
-        public DependencyFlags Flags { get; }
     }
 }

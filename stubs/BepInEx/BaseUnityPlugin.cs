@@ -17,7 +17,7 @@ namespace BepInEx
                 throw new InvalidOperationException($"Plugin type {GetType().FullName} has no [BepInPlugin] attribute.");
             }
 
-            Info = new PluginInfo(metadata, this, GetType().Assembly.Location);
+            Info = new PluginInfo(metadata);
             Logger = new ManualLogSource(metadata.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"), true, metadata);
         }

@@ -7,16 +7,12 @@ namespace BepInEx
 {
     public class PluginInfo
     {
-        public PluginInfo(BepInPlugin metadata, BaseUnityPlugin instance = null, string location = null)
+        public PluginInfo(BepInPlugin metadata)
         {
             Metadata = metadata;
-            Instance = instance;
-            Location = location;
         }
 
         public BepInPlugin Metadata { get; }
-        public BaseUnityPlugin Instance { get; internal set; }
-        public string Location { get; set; }
 
         public override string ToString() => Metadata == null ? "(unknown plugin)" : $"{Metadata.Name} {Metadata.Version}";
     }

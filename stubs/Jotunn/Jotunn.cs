@@ -16,11 +16,7 @@ namespace Jotunn.Managers
     {
         public ConfigurationSynchronizationEventArgs(bool initialSynchronization)
         {
-            InitialSynchronization = initialSynchronization;
         }
-
-        /// <summary>True for the first synchronisation after connecting to a server.</summary>
-        public bool InitialSynchronization { get; }
     }
 
     public class SynchronizationManager

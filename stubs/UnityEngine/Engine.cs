@@ -8,11 +8,8 @@ namespace UnityEngine
     public static class Time
     {
         internal static double s_time;
-        internal static double s_unscaledTime;
 
         public static float deltaTime { get; set; }
-        public static float unscaledDeltaTime { get; set; }
-        public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; set; }
 
@@ -21,53 +18,23 @@ namespace UnityEngine
             get => (float)s_time;
             set => s_time = value;
         }
-
-        public static float unscaledTime
-        {
-            get => (float)s_unscaledTime;
-            set => s_unscaledTime = value;
-        }
-
-        public static float realtimeSinceStartup => (float)s_unscaledTime;
     }
 
     public static class Input
     {
         private static readonly HashSet<KeyCode> s_pressed = new HashSet<KeyCode>();
-        private static readonly HashSet<KeyCode> s_held = new HashSet<KeyCode>();
 
-        // Host: the key goes down for the coming frame (GetKeyDown/GetKey answer true until the frame ends).
+        // Host: the key goes down for the coming frame (GetKeyDown answers true until the frame ends).
         public static void Press(KeyCode key)
         {
             s_pressed.Add(key);
         }
 
-        // Host: keep a key held (GetKey) across frames, or release it.
-        public static void SetHeld(KeyCode key, bool held)
-        {
-            if (held)
-            {
-                s_held.Add(key);
-            }
-            else
-            {
-                s_held.Remove(key);
-            }
-        }
-
         public static bool GetKeyDown(KeyCode key) => s_pressed.Contains(key);
-
-        public static bool GetKey(KeyCode key) => s_pressed.Contains(key) || s_held.Contains(key);
 
         internal static void EndFrame()
         {
             s_pressed.Clear();
-        }
-
-        internal static void ResetAll()
-        {
-            s_pressed.Clear();
-            s_held.Clear();
         }
     }
 
@@ -175,18 +142,6 @@ namespace UnityEngine
             return names;
         }
 
-        private int m_mask;
-
-        public int value
-        {
-            get => m_mask;
-            set => m_mask = value;
-        }
-
-        public static implicit operator int(LayerMask mask) => mask.m_mask;
-
-        public static implicit operator LayerMask(int intVal) => new LayerMask { m_mask = intVal };
-
         public static int NameToLayer(string layerName)
         {
             for (int i = 0; i < s_names.Length; i++)
@@ -197,15 +152,6 @@ namespace UnityEngine
                 }
             }
             return -1;
-        }
-
-        public static string LayerToName(int layer)
-        {
-            if (layer < 0 || layer >= s_names.Length)
-            {
-                return string.Empty;
-            }
-            return s_names[layer] ?? string.Empty;
         }
 
         public static int GetMask(params string[] layerNames)
@@ -229,10 +175,6 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) => System.Console.Error.WriteLine(message);
-
-        public static void LogWarning(object message) => System.Console.Error.WriteLine("Warning: " + message);
-
         public static void LogError(object message) => System.Console.Error.WriteLine("Error: " + message);
 
         public static void LogException(Exception exception) => System.Console.Error.WriteLine("Exception: " + exception);
@@ -253,16 +195,9 @@ namespace UnityEngine
             Debug.LogException(e);
         }
 
-        internal static void ScheduleDestroy(Object obj, double at)
-        {
-            s_pendingDestroy.Add((obj, at));
-        }
-
         public static void RunFrame(float deltaTime)
         {
-            Time.unscaledDeltaTime = deltaTime;
             Time.deltaTime = deltaTime * Time.timeScale;
-            Time.s_unscaledTime += deltaTime;
             Time.s_time += Time.deltaTime;
             Time.frameCount++;
 
@@ -304,34 +239,6 @@ namespace UnityEngine
                     Messages.Send(mb, message);
                 }
             }
-        }
-
-        public static void Reset()
-        {
-            foreach (Object o in Object.LiveSnapshot())
-            {
-                if (o is GameObject go && !go.m_destroyed && go.transform.parent == null)
-                {
-                    Object.DestroyNow(go);
-                }
-            }
-            foreach (Object o in Object.LiveSnapshot())
-            {
-                if (o is GameObject go)
-                {
-                    Object.DestroyNow(go);
-                }
-            }
-            s_pendingDestroy.Clear();
-            Time.s_time = 0;
-            Time.s_unscaledTime = 0;
-            Time.deltaTime = 0f;
-            Time.unscaledDeltaTime = 0f;
-            Time.timeScale = 1f;
-            Time.frameCount = 0;
-            Input.ResetAll();
-            Physics.queriesHitTriggers = true;
-            LoggedExceptions.Clear();
         }
     }
 }

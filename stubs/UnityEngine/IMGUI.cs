@@ -107,9 +107,6 @@ namespace UnityEngine
         // Host-facing: the Time.frameCount of the last draw call (-1 before any).
         public static int DrawnTextFrame => s_drawnFrame;
 
-        // Host-facing: the number of DrawTexture calls in frame DrawnTextFrame.
-        public static int DrawnTextureCount { get; private set; }
-
         // A default skin is made on first use; setting null brings the default back.
         public static GUISkin skin
         {
@@ -132,16 +129,6 @@ namespace UnityEngine
         public static void DrawTexture(Rect position, Texture image)
         {
             BeginDraw();
-            DrawnTextureCount++;
-        }
-
-        // Host-facing: forget what was drawn, e.g. when the frame counter is reset between runs
-        // (a draw in a frame with the same number would otherwise append to the old record).
-        public static void ClearDrawnText()
-        {
-            DrawnText.Clear();
-            DrawnTextureCount = 0;
-            s_drawnFrame = -1;
         }
 
         internal static void RecordText(string text)
@@ -157,7 +144,6 @@ namespace UnityEngine
             if (frame != s_drawnFrame)
             {
                 DrawnText.Clear();
-                DrawnTextureCount = 0;
                 s_drawnFrame = frame;
             }
         }

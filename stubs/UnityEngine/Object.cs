@@ -35,32 +35,14 @@ namespace UnityEngine
 
         public int GetInstanceID() => m_instanceId;
 
-        internal bool IsAlive => !m_destroyed;
-
         public static void Destroy(Object obj)
         {
             DestroyNow(obj);
         }
 
-        public static void Destroy(Object obj, float t)
-        {
-            if (t <= 0f)
-            {
-                DestroyNow(obj);
-            }
-            else
-            {
-                EngineLoop.ScheduleDestroy(obj, Time.time + t);
-            }
-        }
-
         public static void DestroyImmediate(Object obj)
         {
             DestroyNow(obj);
-        }
-
-        public static void DontDestroyOnLoad(Object target)
-        {
         }
 
         internal static void DestroyNow(Object obj)
@@ -208,8 +190,6 @@ namespace UnityEngine
             }
         }
 
-        public GameObject gameObject => this;
-
         public Transform transform => m_transform;
 
         public int layer
@@ -217,10 +197,6 @@ namespace UnityEngine
             get => m_layer;
             set => m_layer = value;
         }
-
-        public string tag { get; set; } = "Untagged";
-
-        public bool CompareTag(string tag) => this.tag == tag;
 
         public bool activeSelf => m_activeSelf;
 
@@ -327,19 +303,6 @@ namespace UnityEngine
             return null;
         }
 
-        public bool TryGetComponent<T>(out T component)
-        {
-            component = GetComponent<T>();
-            return component != null;
-        }
-
-        public T[] GetComponents<T>()
-        {
-            var result = new List<T>();
-            CollectOwn(result);
-            return result.ToArray();
-        }
-
         internal void CollectOwn<T>(List<T> into)
         {
             foreach (Component c in m_components)
@@ -398,19 +361,6 @@ namespace UnityEngine
                 }
             }
             return default;
-        }
-
-        public T[] GetComponentsInParent<T>(bool includeInactive = false)
-        {
-            var result = new List<T>();
-            for (Transform t = m_transform; t != null; t = t.parent)
-            {
-                if (includeInactive || t.gameObject.activeInHierarchy)
-                {
-                    t.gameObject.CollectOwn(result);
-                }
-            }
-            return result.ToArray();
         }
 
         internal void DestroyGameObject()
@@ -502,35 +452,11 @@ namespace UnityEngine
             }
         }
 
-        public string tag
-        {
-            get => m_gameObject?.tag;
-            set => m_gameObject.tag = value;
-        }
-
-        public bool CompareTag(string tag) => m_gameObject != null && m_gameObject.CompareTag(tag);
-
         public T GetComponent<T>() => m_gameObject != null ? m_gameObject.GetComponent<T>() : default;
-
-        public Component GetComponent(Type type) => m_gameObject?.GetComponent(type);
-
-        public bool TryGetComponent<T>(out T component)
-        {
-            component = GetComponent<T>();
-            return component != null;
-        }
-
-        public T[] GetComponents<T>() => m_gameObject != null ? m_gameObject.GetComponents<T>() : new T[0];
 
         public T GetComponentInParent<T>() => m_gameObject != null ? m_gameObject.GetComponentInParent<T>() : default;
 
-        public T GetComponentInParent<T>(bool includeInactive) => m_gameObject != null ? m_gameObject.GetComponentInParent<T>(includeInactive) : default;
-
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) => m_gameObject != null ? m_gameObject.GetComponentsInParent<T>(includeInactive) : new T[0];
-
         public T GetComponentInChildren<T>() => m_gameObject != null ? m_gameObject.GetComponentInChildren<T>() : default;
-
-        public T GetComponentInChildren<T>(bool includeInactive) => m_gameObject != null ? m_gameObject.GetComponentInChildren<T>(includeInactive) : default;
 
         public T[] GetComponentsInChildren<T>() => m_gameObject != null ? m_gameObject.GetComponentsInChildren<T>() : new T[0];
 
@@ -591,8 +517,6 @@ namespace UnityEngine
                 }
             }
         }
-
-        public bool isActiveAndEnabled => m_enabled && !m_destroyed && m_gameObject != null && m_gameObject.activeInHierarchy;
     }
 
     public class MonoBehaviour : Behaviour
@@ -643,8 +567,6 @@ namespace UnityEngine
             m_onEnabled = false;
             Messages.Send(this, "OnDisable");
         }
-
-        public bool useGUILayout { get; set; } = true;
     }
 
     public class ScriptableObject : Object
@@ -704,8 +626,6 @@ namespace UnityEngine
                 return found;
             }
         }
-
-        internal static bool Has(Object target, string message) => Find(target.GetType(), message) != null;
 
         internal static void Send(Object target, string message)
         {

@@ -35,8 +35,6 @@ namespace UnityEngine
     {
         private readonly List<KeyValuePair<float, float>> m_keys = new List<KeyValuePair<float, float>>();
 
-        public int length => m_keys.Count;
-
         // Keeps keys sorted by time and returns the new key's index; a key at a time that already
         // has one is refused with -1, as the engine does.
         public int AddKey(float time, float value)
@@ -52,30 +50,6 @@ namespace UnityEngine
             }
             m_keys.Insert(index, new KeyValuePair<float, float>(time, value));
             return index;
-        }
-
-        // Linear between keys (the engine uses tangents), held flat outside them.
-        public float Evaluate(float time)
-        {
-            if (m_keys.Count == 0)
-            {
-                return 0f;
-            }
-            if (time <= m_keys[0].Key)
-            {
-                return m_keys[0].Value;
-            }
-            for (int i = 1; i < m_keys.Count; i++)
-            {
-                if (time <= m_keys[i].Key)
-                {
-                    KeyValuePair<float, float> a = m_keys[i - 1];
-                    KeyValuePair<float, float> b = m_keys[i];
-                    float t = (time - a.Key) / (b.Key - a.Key);
-                    return a.Value + (b.Value - a.Value) * t;
-                }
-            }
-            return m_keys[m_keys.Count - 1].Value;
         }
     }
 
@@ -196,12 +170,6 @@ namespace UnityEngine
             {
                 m_liveBatches.Add(new KeyValuePair<float, int>(Time.time + m_startLifetime.constantMax, accepted));
             }
-        }
-
-        // Host-facing: drops every live particle.
-        public void Clear()
-        {
-            m_liveBatches.Clear();
         }
 
         // The engine gives a particle system a renderer on the same object.

@@ -28,8 +28,6 @@ namespace UnityEngine
         // World-space axis-aligned bounds; a plain Collider is a point at its transform.
         public virtual Bounds bounds => new Bounds(transform != null ? transform.position : Vector3.zero, Vector3.zero);
 
-        public Vector3 ClosestPointOnBounds(Vector3 position) => bounds.ClosestPoint(position);
-
         internal bool InWorld => !m_destroyed && enabled && gameObject != null && gameObject.activeInHierarchy;
 
         internal static List<Collider> Snapshot()
@@ -74,28 +72,11 @@ namespace UnityEngine
 
         public Collider collider => m_collider;
 
-        public Transform transform => m_collider != null ? m_collider.transform : null;
-
         public float distance { get; set; }
 
         public Vector3 point { get; set; }
 
         public Vector3 normal { get; set; }
-    }
-
-    public struct Ray
-    {
-        public Ray(Vector3 origin, Vector3 direction)
-        {
-            this.origin = origin;
-            this.direction = direction.normalized;
-        }
-
-        public Vector3 origin { get; set; }
-
-        public Vector3 direction { get; set; }
-
-        public Vector3 GetPoint(float distance) => origin + direction * distance;
     }
 
     public static class Physics
@@ -117,12 +98,6 @@ namespace UnityEngine
             return Nearest(CastAll(origin, 0f, direction, maxDistance, layerMask, queryTriggerInteraction), out hitInfo);
         }
 
-        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            return CastAll(origin, 0f, direction, maxDistance, layerMask, queryTriggerInteraction).ToArray();
-        }
-
         public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance = Mathf.Infinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
@@ -141,12 +116,6 @@ namespace UnityEngine
             return Nearest(CastAll(origin, Math.Max(0f, radius), direction, maxDistance, layerMask, queryTriggerInteraction), out hitInfo);
         }
 
-        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            return OverlapAll(b => b.SqrDistance(position) <= radius * radius, layerMask, queryTriggerInteraction).ToArray();
-        }
-
         public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = AllLayers,
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
@@ -158,11 +127,6 @@ namespace UnityEngine
         {
             Bounds query = OrientedBoxBounds(center, halfExtents, orientation);
             return Fill(OverlapAll(b => b.Intersects(query), mask, queryTriggerInteraction), results);
-        }
-
-        public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results)
-        {
-            return OverlapBoxNonAlloc(center, halfExtents, results, Quaternion.identity);
         }
 
         private static Bounds OrientedBoxBounds(Vector3 center, Vector3 halfExtents, Quaternion orientation)

@@ -53,30 +53,9 @@ namespace UnityEngine
     {
         private static readonly object s_lock = new object();
         private static readonly Dictionary<string, int> s_propertyIds = new Dictionary<string, int>();
-        private static readonly Dictionary<string, Shader> s_shaders = new Dictionary<string, Shader>();
 
         private Shader()
         {
-        }
-
-        // Every name resolves: the first lookup makes a shader with that name, later lookups
-        // return the same instance.
-        public static Shader Find(string name)
-        {
-            if (name == null)
-            {
-                return null;
-            }
-            lock (s_lock)
-            {
-                if (!s_shaders.TryGetValue(name, out Shader shader))
-                {
-                    shader = new Shader();
-                    shader.name = name;
-                    s_shaders[name] = shader;
-                }
-                return shader;
-            }
         }
 
         // Stable per name for the life of the process; ids start at 1.
@@ -102,12 +81,6 @@ namespace UnityEngine
     {
         private readonly Dictionary<int, Color> m_colors = new Dictionary<int, Color>();
 
-        public Material(Shader shader)
-        {
-            this.shader = shader;
-            name = shader != null ? shader.name : string.Empty;
-        }
-
         public Material(Material source)
         {
             if (source == null)
@@ -123,44 +96,6 @@ namespace UnityEngine
         }
 
         public Shader shader { get; set; }
-
-        public Color color
-        {
-            get => GetColor("_Color");
-            set => SetColor("_Color", value);
-        }
-
-        public void SetColor(int nameID, Color value)
-        {
-            m_colors[nameID] = value;
-        }
-
-        public void SetColor(string name, Color value)
-        {
-            SetColor(Shader.PropertyToID(name), value);
-        }
-
-        // Unset properties read as clear black (0,0,0,0).
-        public Color GetColor(int nameID)
-        {
-            return m_colors.TryGetValue(nameID, out Color value) ? value : default;
-        }
-
-        public Color GetColor(string name)
-        {
-            return GetColor(Shader.PropertyToID(name));
-        }
-
-        // True once a value has been set for the property (there is no shader source to ask).
-        public bool HasProperty(int nameID)
-        {
-            return m_colors.ContainsKey(nameID);
-        }
-
-        public bool HasProperty(string name)
-        {
-            return HasProperty(Shader.PropertyToID(name));
-        }
     }
 
     public class Renderer : Component
@@ -186,11 +121,6 @@ namespace UnityEngine
     {
         private Color[] m_pixels;
 
-        public Texture2D(int width, int height)
-            : this(width, height, TextureFormat.RGBA32, true)
-        {
-        }
-
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
             if (width <= 0 || height <= 0)
@@ -200,20 +130,13 @@ namespace UnityEngine
             m_width = width;
             m_height = height;
             format = textureFormat;
-            this.mipChain = mipChain;
             isReadable = true;
         }
 
         public TextureFormat format { get; private set; }
 
-        // Host-facing: whether the texture was created with a mip chain.
-        public bool mipChain { get; }
-
         // False after Apply(_, makeNoLongerReadable: true); pixel access then throws, as in the engine.
         public bool isReadable { get; private set; }
-
-        // Host-facing: number of Apply calls so far.
-        public int ApplyCount { get; private set; }
 
         // The pixel buffer is made on first use, so a large size read from a PNG header costs
         // nothing until someone touches the pixels. Row-major, row 0 at the bottom.
@@ -243,14 +166,6 @@ namespace UnityEngine
             pixels[y * m_width + x] = color;
         }
 
-        public Color GetPixel(int x, int y)
-        {
-            Color[] pixels = Pixels;
-            x = WrapCoordinate(x, m_width);
-            y = WrapCoordinate(y, m_height);
-            return pixels[y * m_width + x];
-        }
-
         public void SetPixels(Color[] colors)
         {
             if (colors == null)
@@ -265,11 +180,6 @@ namespace UnityEngine
             Array.Copy(colors, pixels, pixels.Length);
         }
 
-        public Color[] GetPixels()
-        {
-            return (Color[])Pixels.Clone();
-        }
-
         public void Apply()
         {
             Apply(true, false);
@@ -281,7 +191,6 @@ namespace UnityEngine
             {
                 throw new InvalidOperationException($"Texture '{name}' is not readable.");
             }
-            ApplyCount++;
             if (makeNoLongerReadable)
             {
                 isReadable = false;
@@ -297,16 +206,6 @@ namespace UnityEngine
             m_pixels = null;
             format = TextureFormat.RGBA32;
             isReadable = true;
-        }
-
-        private int WrapCoordinate(int value, int size)
-        {
-            if (wrapMode == TextureWrapMode.Clamp)
-            {
-                return value < 0 ? 0 : (value >= size ? size - 1 : value);
-            }
-            int wrapped = value % size;
-            return wrapped < 0 ? wrapped + size : wrapped;
         }
     }
 

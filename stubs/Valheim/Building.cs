@@ -53,12 +53,6 @@ public class Piece : MonoBehaviour
         s_allPieces.Remove(this);
     }
 
-    /// <summary>Host-readable: every live piece.</summary>
-    public static List<Piece> GetAllPieces()
-    {
-        return s_allPieces;
-    }
-
     /// <summary>Adds every live piece within the radius of the point (the list is not cleared).</summary>
     public static void GetAllPiecesInRadius(Vector3 p, float radius, List<Piece> pieces)
     {
@@ -95,24 +89,9 @@ public class Piece : MonoBehaviour
         m_placed = true;
     }
 
-    public bool IsPlaced()
-    {
-        return m_placed;
-    }
-
     public void SetCreator(long uid)
     {
         m_creator = uid;
-    }
-
-    public long GetCreator()
-    {
-        return m_creator;
-    }
-
-    public bool IsPlacedByPlayer()
-    {
-        return m_creator != 0;
     }
 }
 
@@ -120,7 +99,6 @@ public class WearNTear : MonoBehaviour
 {
     public MaterialType m_materialType;
     public bool m_supports = true;
-    public float m_health = 100f;
     public ZNetView m_nview;
 
     public enum MaterialType
@@ -238,12 +216,6 @@ public class Fireplace : MonoBehaviour
         }
     }
 
-    /// <summary>Host API: adds fuel.</summary>
-    public void AddFuel(float amount)
-    {
-        SetFuel(GetFuel() + amount);
-    }
-
     /// <summary>Host API: switches the fire on or off (state 1/0 in the ZDO).</summary>
     public void SetOn(bool on)
     {
@@ -301,17 +273,6 @@ public class Smelter : MonoBehaviour
         bool oreMet = m_maxOre == 0 || zdo.GetInt(ZDOVars.s_queued, 0) > 0;
         return fuelMet && oreMet;
     }
-
-    /// <summary>Host API: loads fuel and queued ore.</summary>
-    public void SetContents(float fuel, int queuedOre)
-    {
-        if (m_nview == null || !m_nview.IsValid())
-        {
-            return;
-        }
-        m_nview.GetZDO().Set(ZDOVars.s_fuel, fuel);
-        m_nview.GetZDO().Set(ZDOVars.s_queued, queuedOre);
-    }
 }
 
 /// <summary>
@@ -320,7 +281,6 @@ public class Smelter : MonoBehaviour
 /// </summary>
 public class Door : MonoBehaviour
 {
-    public string m_name = "Door";
     public GameObject m_doorObject;
     public ZNetView m_nview;
 
@@ -331,16 +291,6 @@ public class Door : MonoBehaviour
         {
             m_nview = gameObject.AddComponent<ZNetView>();
         }
-    }
-
-    public int GetState()
-    {
-        return m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetInt(ZDOVars.s_state, 0) : 0;
-    }
-
-    public bool IsOpen()
-    {
-        return GetState() != 0;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -375,11 +325,6 @@ public class Bed : MonoBehaviour
     public void SetOwner(Player player)
     {
         m_owner = player;
-    }
-
-    public Player GetOwner()
-    {
-        return m_owner;
     }
 
     /// <summary>Lying down: needs a roof and a fire; on success the player sleeps here.</summary>

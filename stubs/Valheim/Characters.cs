@@ -9,7 +9,6 @@ using UnityEngine;
 
 public class Character : MonoBehaviour
 {
-    public string m_name = "";
     public float m_health = 100f;
     public float m_maxHealth = 100f;
 
@@ -23,14 +22,12 @@ public class Character : MonoBehaviour
     public bool m_running;
     public bool m_teleporting;
 
-    /// <summary>Host-readable: the last hit applied, and the total damage taken.</summary>
-    public HitData m_lastHit;
+    /// <summary>Host-readable: the total damage taken.</summary>
     public float m_totalDamageTaken;
     public int m_hitCount;
 
     /// <summary>Host-readable: every message shown to this character, oldest first.</summary>
     public readonly List<string> m_messages = new List<string>();
-    public MessageHud.MessageType m_lastMessageType;
 
     protected SEMan m_seman;
 
@@ -47,16 +44,6 @@ public class Character : MonoBehaviour
     public float GetHealth()
     {
         return m_health;
-    }
-
-    public float GetMaxHealth()
-    {
-        return m_maxHealth;
-    }
-
-    public void SetHealth(float health)
-    {
-        m_health = Mathf.Clamp(health, 0f, m_maxHealth);
     }
 
     /// <summary>
@@ -76,7 +63,6 @@ public class Character : MonoBehaviour
             _ => 1f,
         };
         float damage = Mathf.Max(0f, hit.GetTotalDamage() * factor);
-        m_lastHit = hit;
         m_hitCount++;
         m_totalDamageTaken += damage;
         m_health = Mathf.Max(0f, m_health - damage);
@@ -134,7 +120,6 @@ public class Character : MonoBehaviour
 
     public void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
     {
-        m_lastMessageType = type;
         m_messages.Add(msg);
     }
 
@@ -194,28 +179,6 @@ public class Humanoid : Character
         }
         return true;
     }
-
-    public void UnequipItem(ItemDrop.ItemData item)
-    {
-        if (item == null)
-        {
-            return;
-        }
-        item.m_equipped = false;
-        if (m_rightItem == item)
-        {
-            m_rightItem = null;
-        }
-        if (m_leftItem == item)
-        {
-            m_leftItem = null;
-        }
-    }
-
-    public bool IsItemEquiped(ItemDrop.ItemData item)
-    {
-        return item != null && item.m_equipped;
-    }
 }
 
 public class Player : Humanoid
@@ -232,10 +195,6 @@ public class Player : Humanoid
 
     /// <summary>How much of the sky and sides must be covered (with a roof) to count as shelter.</summary>
     public float m_shelterCoverThreshold = 0.8f;
-
-    /// <summary>Host-readable: how many pieces this player placed, and whether it was spawned.</summary>
-    public int m_placedPieces;
-    public bool m_spawned;
 
     protected override void Awake()
     {
@@ -267,7 +226,6 @@ public class Player : Humanoid
         {
             m_localPlayer = this;
         }
-        m_spawned = true;
         m_dead = false;
         m_teleporting = false;
         if (m_health <= 0f)
@@ -415,7 +373,6 @@ public class Player : Humanoid
         piece.transform.rotation = rotation;
         piece.SetCreator(GetPlayerID());
         piece.OnPlaced();
-        m_placedPieces++;
         return true;
     }
 
@@ -450,23 +407,9 @@ public class Inventory
         }
     }
 
-    public bool RemoveItem(ItemDrop.ItemData item)
-    {
-        if (item != null)
-        {
-            item.m_equipped = false;
-        }
-        return m_inventory.Remove(item);
-    }
-
     public bool ContainsItem(ItemDrop.ItemData item)
     {
         return m_inventory.Contains(item);
-    }
-
-    public List<ItemDrop.ItemData> GetAllItems()
-    {
-        return m_inventory;
     }
 
     public List<ItemDrop.ItemData> GetEquippedItems()
@@ -485,14 +428,11 @@ public class Inventory
 
 public class ItemDrop : MonoBehaviour
 {
-    public ItemData m_itemData = new ItemData();
-
     public class ItemData
     {
         public SharedData m_shared = new SharedData();
         public GameObject m_dropPrefab;
         public bool m_equipped;
-        public int m_stack = 1;
 
         public enum ItemType
         {

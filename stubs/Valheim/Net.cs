@@ -12,7 +12,6 @@ public class ZNet : MonoBehaviour
 {
     public static ZNet instance;
 
-    public bool m_isServer = true;
     private double m_netTime;
 
     protected virtual void Awake()
@@ -47,21 +46,11 @@ public class ZNet : MonoBehaviour
     {
         m_netTime = seconds;
     }
-
-    public bool IsServer()
-    {
-        return m_isServer;
-    }
-
-    public bool IsDedicated()
-    {
-        return false;
-    }
 }
 
 /// <summary>
 /// Binds a GameObject to its ZDO: Awake creates a new ZDO at the object's position (making a
-/// ZDOMan if there is none yet). SetZDO binds an existing one instead.
+/// ZDOMan if there is none yet).
 /// </summary>
 public class ZNetView : MonoBehaviour
 {
@@ -90,22 +79,6 @@ public class ZNetView : MonoBehaviour
     {
         return m_zdo;
     }
-
-    /// <summary>Host API: binds this view to an existing ZDO (e.g. a piece coming back into range).</summary>
-    public void SetZDO(ZDO zdo)
-    {
-        m_zdo = zdo;
-    }
-
-    public void ResetZDO()
-    {
-        m_zdo = null;
-    }
-
-    public bool IsOwner()
-    {
-        return IsValid();
-    }
 }
 
 public struct ZDOID : IEquatable<ZDOID>
@@ -120,11 +93,6 @@ public struct ZDOID : IEquatable<ZDOID>
     }
 
     public static ZDOID None => new ZDOID(0L, 0u);
-
-    public bool IsNone()
-    {
-        return UserID == 0L && ID == 0u;
-    }
 
     public bool Equals(ZDOID other)
     {
@@ -161,34 +129,20 @@ public struct ZDOID : IEquatable<ZDOID>
 public class ZDO
 {
     public ZDOID m_uid;
-    public Vector3 m_position;
     internal bool m_destroyed;
 
     private readonly Dictionary<int, float> m_floats = new Dictionary<int, float>();
     private readonly Dictionary<int, int> m_ints = new Dictionary<int, int>();
     private readonly Dictionary<int, long> m_longs = new Dictionary<int, long>();
-    private readonly Dictionary<int, string> m_strings = new Dictionary<int, string>();
-    private readonly Dictionary<int, Vector3> m_vectors = new Dictionary<int, Vector3>();
 
     public ZDO(ZDOID uid, Vector3 position)
     {
         m_uid = uid;
-        m_position = position;
     }
 
     public bool IsValid()
     {
         return !m_destroyed;
-    }
-
-    public Vector3 GetPosition()
-    {
-        return m_position;
-    }
-
-    public void SetPosition(Vector3 position)
-    {
-        m_position = position;
     }
 
     public void Set(int hash, float value)
@@ -201,44 +155,9 @@ public class ZDO
         m_ints[hash] = value;
     }
 
-    public void Set(int hash, bool value)
-    {
-        m_ints[hash] = value ? 1 : 0;
-    }
-
     public void Set(int hash, long value)
     {
         m_longs[hash] = value;
-    }
-
-    public void Set(int hash, string value)
-    {
-        m_strings[hash] = value ?? "";
-    }
-
-    public void Set(int hash, Vector3 value)
-    {
-        m_vectors[hash] = value;
-    }
-
-    public void Set(string name, float value)
-    {
-        Set(name.GetStableHashCode(), value);
-    }
-
-    public void Set(string name, int value)
-    {
-        Set(name.GetStableHashCode(), value);
-    }
-
-    public void Set(string name, long value)
-    {
-        Set(name.GetStableHashCode(), value);
-    }
-
-    public void Set(string name, string value)
-    {
-        Set(name.GetStableHashCode(), value);
     }
 
     public float GetFloat(int hash, float defaultValue = 0f)
@@ -251,59 +170,14 @@ public class ZDO
         return m_ints.TryGetValue(hash, out int value) ? value : defaultValue;
     }
 
-    public bool GetBool(int hash, bool defaultValue = false)
-    {
-        return m_ints.TryGetValue(hash, out int value) ? value != 0 : defaultValue;
-    }
-
     public long GetLong(int hash, long defaultValue = 0L)
     {
         return m_longs.TryGetValue(hash, out long value) ? value : defaultValue;
     }
 
-    public string GetString(int hash, string defaultValue = "")
-    {
-        return m_strings.TryGetValue(hash, out string value) ? value : defaultValue;
-    }
-
-    public Vector3 GetVec3(int hash, Vector3 defaultValue)
-    {
-        return m_vectors.TryGetValue(hash, out Vector3 value) ? value : defaultValue;
-    }
-
-    public float GetFloat(string name, float defaultValue = 0f)
-    {
-        return GetFloat(name.GetStableHashCode(), defaultValue);
-    }
-
-    public int GetInt(string name, int defaultValue = 0)
-    {
-        return GetInt(name.GetStableHashCode(), defaultValue);
-    }
-
-    public long GetLong(string name, long defaultValue = 0L)
-    {
-        return GetLong(name.GetStableHashCode(), defaultValue);
-    }
-
-    public string GetString(string name, string defaultValue = "")
-    {
-        return GetString(name.GetStableHashCode(), defaultValue);
-    }
-
     public bool HasFloat(int hash)
     {
         return m_floats.ContainsKey(hash);
-    }
-
-    public bool HasInt(int hash)
-    {
-        return m_ints.ContainsKey(hash);
-    }
-
-    public bool HasLong(int hash)
-    {
-        return m_longs.ContainsKey(hash);
     }
 }
 
@@ -336,21 +210,6 @@ public class ZDOMan
             return null;
         }
         return m_objectsByID.TryGetValue(id, out ZDO zdo) ? zdo : null;
-    }
-
-    public void DestroyZDO(ZDO zdo)
-    {
-        if (zdo == null)
-        {
-            return;
-        }
-        zdo.m_destroyed = true;
-        m_objectsByID.Remove(zdo.m_uid);
-    }
-
-    public int NrOfObjects()
-    {
-        return m_objectsByID.Count;
     }
 }
 
@@ -435,22 +294,7 @@ public class ZPackage
         m_writer.Write(value);
     }
 
-    public void Write(long value)
-    {
-        m_writer.Write(value);
-    }
-
     public void Write(float value)
-    {
-        m_writer.Write(value);
-    }
-
-    public void Write(double value)
-    {
-        m_writer.Write(value);
-    }
-
-    public void Write(bool value)
     {
         m_writer.Write(value);
     }
@@ -465,40 +309,14 @@ public class ZPackage
         return m_reader.ReadInt32();
     }
 
-    public long ReadLong()
-    {
-        return m_reader.ReadInt64();
-    }
-
     public float ReadSingle()
     {
         return m_reader.ReadSingle();
     }
 
-    public double ReadDouble()
-    {
-        return m_reader.ReadDouble();
-    }
-
-    public bool ReadBool()
-    {
-        return m_reader.ReadBoolean();
-    }
-
     public string ReadString()
     {
         return m_reader.ReadString();
-    }
-
-    /// <summary>Moves the read/write position (0 to read from the start).</summary>
-    public void SetPos(int pos)
-    {
-        m_stream.Position = pos;
-    }
-
-    public int Size()
-    {
-        return (int)m_stream.Length;
     }
 
     public byte[] GetArray()

@@ -51,11 +51,6 @@ public class StatusEffect : ScriptableObject
         return key.GetStableHashCode();
     }
 
-    public Character GetCharacter()
-    {
-        return m_character;
-    }
-
     public virtual void Setup(Character character)
     {
         m_character = character;
@@ -78,11 +73,6 @@ public class StatusEffect : ScriptableObject
     public void ResetTime()
     {
         m_time = 0f;
-    }
-
-    public float GetRemainingTime()
-    {
-        return m_ttl > 0f ? Mathf.Max(0f, m_ttl - m_time) : 0f;
     }
 
     /// <summary>
@@ -227,12 +217,6 @@ public class ObjectDB
             }
             return s_instance;
         }
-    }
-
-    /// <summary>Host API: forgets every registration and restores the built-in effects.</summary>
-    public static void Reset()
-    {
-        s_instance = null;
     }
 
     public ObjectDB()

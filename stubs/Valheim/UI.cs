@@ -247,29 +247,13 @@ public class MessageHud : MonoBehaviour
 
 /// <summary>
 /// Replaces "$token" words by their registered translation; unregistered tokens are left as they
-/// are. The host makes it with Initialize and registers words with AddWord.
+/// are.
 /// </summary>
 public class Localization
 {
     public static Localization instance;
 
     private readonly Dictionary<string, string> m_translations = new Dictionary<string, string>(StringComparer.Ordinal);
-
-    public static Localization Initialize()
-    {
-        instance = new Localization();
-        return instance;
-    }
-
-    /// <summary>Host API: registers a translation for a token (with or without the leading '$').</summary>
-    public void AddWord(string key, string value)
-    {
-        if (string.IsNullOrEmpty(key))
-        {
-            return;
-        }
-        m_translations[key.TrimStart('$')] = value ?? "";
-    }
 
     public string Localize(string text)
     {

@@ -89,16 +89,6 @@ public class EnvMan : MonoBehaviour
         m_dayFraction = ((fraction % 1f) + 1f) % 1f;
     }
 
-    public bool IsNight()
-    {
-        return m_dayFraction < 0.25f || m_dayFraction > 0.75f;
-    }
-
-    public bool IsDay()
-    {
-        return !IsNight();
-    }
-
     public EnvSetup GetCurrentEnvironment()
     {
         return m_currentEnv;
@@ -176,20 +166,10 @@ public class WorldGenerator
         return instance;
     }
 
-    public static void Deinitialize()
-    {
-        instance = null;
-    }
-
     /// <summary>Host API: a circular region of another biome (terrain height defaults to the world's).</summary>
     public void AddBiomeRegion(Vector3 center, float radius, Heightmap.Biome biome, float height = float.NaN)
     {
         m_regions.Add(new Region { m_center = center, m_radius = radius, m_biome = biome, m_height = height });
-    }
-
-    public void ClearRegions()
-    {
-        m_regions.Clear();
     }
 
     public Heightmap.Biome GetBiome(Vector3 point)
@@ -339,15 +319,5 @@ public class ZoneSystem : MonoBehaviour
         {
             m_globalKeys.Remove(name);
         }
-    }
-
-    public List<string> GetGlobalKeys()
-    {
-        return new List<string>(m_globalKeys);
-    }
-
-    public void ResetGlobalKeys()
-    {
-        m_globalKeys.Clear();
     }
 }

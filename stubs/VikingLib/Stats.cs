@@ -55,13 +55,6 @@ namespace VikingLib.Stats
         public static CharacterStat StaminaRegen { get; } = new CharacterStat(StatType.StaminaRegen, "Stamina Regeneration");
         public static CharacterStat HealthRegen { get; } = new CharacterStat(StatType.HealthRegen, "Health Regeneration");
         public static CharacterStat EitrRegen { get; } = new CharacterStat(StatType.EitrRegen, "Eitr Regeneration");
-
-        public static IReadOnlyList<CharacterStat> All { get; } = new[]
-        {
-            WalkSpeed, JogSpeed, RunSpeed, AttackSpeed, DamagePhysical, DamageElemental, StaminaRegen, HealthRegen, EitrRegen
-        };
-
-        public static CharacterStat Get(StatType type) => All.First(s => s.Type == type);
     }
 
     public sealed class StatModifier
@@ -225,23 +218,6 @@ namespace VikingLib.Stats
                 }
             }
             return (baseValue + additive) * (1f + increased) * multiplier;
-        }
-
-        public static float GetValue(Character character, CharacterStat stat, float baseValue)
-        {
-            return GetValue(character, stat.Type, baseValue);
-        }
-
-        /// <summary>Host API: forgets the character's modifiers (e.g. when it is destroyed).</summary>
-        public static void ClearCharacter(Character character)
-        {
-            s_modifiers.Remove(character);
-        }
-
-        /// <summary>Host API: forgets every character's modifiers.</summary>
-        public static void ClearAll()
-        {
-            s_modifiers.Clear();
         }
     }
 }

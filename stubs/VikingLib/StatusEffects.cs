@@ -91,12 +91,6 @@ namespace VikingLib.StatusEffects
             return this;
         }
 
-        public StatusEffectBuilder WithModifier(StatModifierBlueprint blueprint)
-        {
-            _definition.Modifiers.Add(blueprint);
-            return this;
-        }
-
         /// <summary>Makes the effect without registering it.</summary>
         public VikingStatusEffect Build()
         {
@@ -125,9 +119,6 @@ namespace VikingLib.StatusEffects
         // The effect instance each character carries per id, as returned by its SEMan.
         private static readonly Dictionary<Character, Dictionary<string, VikingStatusEffect>> s_active =
             new Dictionary<Character, Dictionary<string, VikingStatusEffect>>(ReferenceEqualityComparer.Instance);
-
-        /// <summary>Registered effects by id.</summary>
-        public static IReadOnlyDictionary<string, VikingStatusEffect> Registered => s_effects;
 
         /// <summary>Registers the effect under its definition's id, replacing an earlier one with that id.</summary>
         public static void Register(VikingStatusEffect effect)
@@ -228,13 +219,6 @@ namespace VikingLib.StatusEffects
         public static VikingStatusEffect GetActive(Character character, string id)
         {
             return character is null ? null : FindActive(character, id);
-        }
-
-        /// <summary>Host API: forgets every registered effect and every tracked application.</summary>
-        public static void Clear()
-        {
-            s_effects.Clear();
-            s_active.Clear();
         }
 
         private static Dictionary<string, VikingStatusEffect> ActiveFor(Character character)

@@ -16,8 +16,6 @@ namespace BepInEx.Configuration
         /// <summary>Returns the value, moved into the accepted set when it is outside it.</summary>
         public abstract object Clamp(object value);
 
-        public abstract bool IsValid(object value);
-
         /// <summary>The comment line written above the setting in the .cfg file.</summary>
         public abstract string ToDescriptionString();
     }
@@ -56,11 +54,6 @@ namespace BepInEx.Configuration
                 return MaxValue;
             }
             return value;
-        }
-
-        public override bool IsValid(object value)
-        {
-            return MinValue.CompareTo(value) <= 0 && MaxValue.CompareTo(value) >= 0;
         }
 
         public override string ToDescriptionString()

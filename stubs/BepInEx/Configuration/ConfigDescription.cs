@@ -1,5 +1,5 @@
 // Stand-in for BepInEx 5's configuration (BepInEx.Configuration): a setting's description text,
-// optional value constraint and free-form tags (e.g. configuration-manager attributes).
+// optional value constraint; free-form tags (e.g. configuration-manager attributes) are accepted and dropped.
 using System;
 
 namespace BepInEx.Configuration
@@ -10,13 +10,11 @@ namespace BepInEx.Configuration
         {
             Description = description ?? throw new ArgumentNullException(nameof(description));
             AcceptableValues = acceptableValues;
-            Tags = tags ?? Array.Empty<object>();
         }
 
         public static ConfigDescription Empty { get; } = new ConfigDescription("");
 
         public string Description { get; }
         public AcceptableValueBase AcceptableValues { get; }
-        public object[] Tags { get; }
     }
 }

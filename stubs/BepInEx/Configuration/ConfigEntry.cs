@@ -138,9 +138,6 @@ namespace BepInEx.Configuration
     {
         public SettingChangedEventArgs(ConfigEntryBase changedSetting)
         {
-            ChangedSetting = changedSetting;
         }
-
-        public ConfigEntryBase ChangedSetting { get; }
     }
 }

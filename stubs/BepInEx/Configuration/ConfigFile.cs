@@ -1,7 +1,7 @@
 // Stand-in for BepInEx 5's configuration (BepInEx.Configuration): a .cfg settings file. Values read
 // from the file wait, as text, until a setting is bound under their definition; until then they
-// are already visible to TryGetEntry (which binds them with the asked type), Keys, ContainsKey and
-// Remove, and Save writes them back unchanged unless they were removed.
+// are already visible to TryGetEntry (which binds them with the asked type), Keys and Remove,
+// and Save writes them back unchanged unless they were removed.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -53,25 +53,11 @@ namespace BepInEx.Configuration
         /// <summary>Bound definitions and definitions read from the file but not bound yet.</summary>
         public ICollection<ConfigDefinition> Keys => _entries.Keys.Concat(_unboundValues.Keys).ToList();
 
-        public int Count => _entries.Count + _unboundValues.Count;
-
-        /// <summary>Values read from the file under definitions nothing has bound yet, as text.</summary>
-        public IReadOnlyDictionary<ConfigDefinition, string> UnboundValues => _unboundValues;
-
         public ConfigEntryBase this[ConfigDefinition key] => _entries[key];
-
-        public ConfigEntryBase this[string section, string key] => _entries[new ConfigDefinition(section, key)];
-
-        public bool ContainsKey(ConfigDefinition key) => _entries.ContainsKey(key) || _unboundValues.ContainsKey(key);
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null)
         {
             return Bind(new ConfigDefinition(section, key), defaultValue, configDescription);
-        }
-
-        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
-        {
-            return Bind(new ConfigDefinition(section, key), defaultValue, new ConfigDescription(description));
         }
 
         public ConfigEntry<T> Bind<T>(ConfigDefinition configDefinition, T defaultValue, ConfigDescription configDescription = null)
@@ -137,23 +123,12 @@ namespace BepInEx.Configuration
             return false;
         }
 
-        public bool TryGetEntry<T>(string section, string key, out ConfigEntry<T> entry)
-        {
-            return TryGetEntry(new ConfigDefinition(section, key), out entry);
-        }
-
         /// <summary>Forgets the setting (bound or only read from the file); the next Save leaves it out.</summary>
         public bool Remove(ConfigDefinition key)
         {
             bool removedEntry = _entries.Remove(key);
             bool removedValue = _unboundValues.Remove(key);
             return removedEntry || removedValue;
-        }
-
-        public void Clear()
-        {
-            _entries.Clear();
-            _unboundValues.Clear();
         }
 
         /// <summary>Reads the file again: bound settings take the stored values, others are kept as text.</summary>
