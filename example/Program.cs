@@ -1,5 +1,6 @@
 using System.Linq;
 using BepInEx.Logging;
+using HarmonyLib;
 using TMPro;
 using UnityEngine;
 using VikingClimate.Core;
@@ -21,6 +22,8 @@ namespace VikingClimate.Example
             // missing one (each frame for the tier icon), so warnings are kept off the console.
             ManualLogSource.ConsoleLevels = LogLevel.All & ~LogLevel.Warning;
             Host.LoadPlugin(typeof(VikingClimatePlugin).Assembly);
+            int patched = Harmony.GetAllPatchedMethods().Count(m => Harmony.GetPatchInfo(m).Owners.Contains(VikingClimatePlugin.ModGuid));
+            System.Console.WriteLine($"{Host.Plugin.Config.Keys.Count} settings bound in {Host.Plugin.Config.ConfigFilePath}; {patched} game methods patched");
             Host.CreateWorld(Heightmap.Biome.Mountain, "Snow", 0.7f);
             EnvMan.instance.m_dayLengthSec = 0f;
 
