@@ -113,7 +113,7 @@ namespace VikingClimate.Core
             if (nearestBed != null)
             {
                 var bedPos = nearestBed.transform.position;
-                // The structure temperature is only used in Full thermal mode. In any other mode a
+                // The structure temperature is only used in StructuralGraph mode. In any other mode a
                 // bed spawn gets the same outdoor ambient as a stone spawn.
                 if (Configuration.ModConfig.ThermalMassSimulationMode.Value == Configuration.ThermalMassMode.StructuralGraph)
                 {

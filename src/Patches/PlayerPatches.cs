@@ -80,7 +80,7 @@ namespace VikingClimate.Patches
 
             SurvivalManager.OnPlayerSave(__instance);
 
-            // The graph nodes are only synced to ZDOs in AreaGraph mode.
+            // The graph nodes are only synced to ZDOs in StructuralGraph mode.
             if (ModConfig.ModEnabled.Value && ModConfig.ThermalMassSimulationMode.Value == ThermalMassMode.StructuralGraph)
             {
                 VikingClimate.Features.Temperature.ThermalGraphManager.Instance.SyncAllNodesToZdo();
