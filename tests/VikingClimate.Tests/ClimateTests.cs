@@ -264,10 +264,11 @@ namespace VikingClimate.Tests
         }
 
         [Fact]
-        public void Fire_GraphModeTakesShelteredWarmth_FallbackModeAggregatesFires()
+        public void Fire_GraphModeTakesShelteredWarmth_FallbackModeAggregatesFiresWithConvectionInShelter()
         {
             Player p = World.Start(Heightmap.Biome.Mountain, "Clear", 0.5f);
-            World.Hut(p);
+            EnvMan.instance.SetWindIntensity(0.5f);
+            Fireplace fire = World.Hut(p);
             Tick();
             Tick();
             Assert.True(S.IsInShelter);
@@ -275,9 +276,13 @@ namespace VikingClimate.Tests
 
             ModConfig.ThermalMassSimulationMode.Value = ThermalMassMode.Fallback;
             Tick();
-            Assert.StartsWith("Campfire", S.Breakdown.FireSourceDescription);
-            Assert.True(S.FireWarmth > 5f);
+            float dist = (fire.transform.position + Vector3.up * 0.35f - (World.Origin + Vector3.up * 1.5f)).magnitude;
+            Assert.True(16f * 0.7f * (1f - dist / 16f) > Radiance(fire, 16f, 7f));
+            Assert.Equal("Campfire Convection", S.Breakdown.FireSourceDescription);
+            Assert.Equal(16f * 0.7f * (1f - dist / 16f), S.FireWarmth, 3);
             Assert.Equal(S.Breakdown.OutdoorAmbient + S.FireWarmth, S.AmbientTemperature, 3);
+            Assert.True(S.IsInShelter);
+            Assert.Equal(1f, S.WindMultiplier);
         }
 
         [Fact]

@@ -235,9 +235,10 @@ public static class AmbientTemperatureCalculator
         }
 
         // 7. Fire warmth from nearby sources (linear distance ramps, dynamic equipped fire sources)
-        float fireWarmth = CalculateFireWarmth(player, pos, false, out string fireDesc, out List<string> fireSources);
-        // This clears the flags set above when the graph path ran but did not return.
-        breakdown.IsSheltered = false;
+        float fireWarmth = CalculateFireWarmth(player, pos, inShelter, out string fireDesc, out List<string> fireSources);
+        // This resets the flags set above when the graph path ran but did not return; shelter
+        // stays as the player's own, which the graph path only reaches when it is false.
+        breakdown.IsSheltered = inShelter;
         breakdown.IsDwellingHeatActive = false;
         breakdown.FireWarmthDelta = fireWarmth;
         breakdown.FireSourceDescription = fireDesc;
