@@ -39,9 +39,12 @@ namespace VikingClimate.Tests
             return fire;
         }
 
+        private static float Dist(Fireplace fire) =>
+            (fire.transform.position + Vector3.up * 0.35f - (World.Origin + Vector3.up * 1.5f)).magnitude;
+
         private static float Radiance(Fireplace fire, float baseWarmth, float radius)
         {
-            float dist = (fire.transform.position + Vector3.up * 0.35f - (World.Origin + Vector3.up * 1.5f)).magnitude;
+            float dist = Dist(fire);
             return dist > radius ? 0f : baseWarmth * Mathf.Pow(1f - dist / radius, 2f);
         }
 
@@ -276,10 +279,10 @@ namespace VikingClimate.Tests
 
             ModConfig.ThermalMassSimulationMode.Value = ThermalMassMode.Fallback;
             Tick();
-            float dist = (fire.transform.position + Vector3.up * 0.35f - (World.Origin + Vector3.up * 1.5f)).magnitude;
-            Assert.True(16f * 0.7f * (1f - dist / 16f) > Radiance(fire, 16f, 7f));
+            float convection = 16f * 0.7f * (1f - Dist(fire) / 16f);
+            Assert.True(convection > Radiance(fire, 16f, 7f));
             Assert.Equal("Campfire Convection", S.Breakdown.FireSourceDescription);
-            Assert.Equal(16f * 0.7f * (1f - dist / 16f), S.FireWarmth, 3);
+            Assert.Equal(convection, S.FireWarmth, 3);
             Assert.Equal(S.Breakdown.OutdoorAmbient + S.FireWarmth, S.AmbientTemperature, 3);
             Assert.True(S.IsInShelter);
             Assert.Equal(1f, S.WindMultiplier);
