@@ -274,10 +274,15 @@ namespace VikingClimate.Configuration
                     orphanedDefinitions.Add(definition);
                 }
             }
+            // Values the file holds under definitions nothing bound sit in BepInEx's non-public
+            // OrphanedEntries, which config.Keys does not list.
+            var fileOnly = (Dictionary<ConfigDefinition, string>)HarmonyLib.AccessTools.Property(typeof(ConfigFile), "OrphanedEntries").GetValue(config);
+            orphanedDefinitions.AddRange(fileOnly.Keys);
 
             foreach (var def in orphanedDefinitions)
             {
                 config.Remove(def);
+                fileOnly.Remove(def);
             }
 
             // Saves only when something was removed, so a clean file is not rewritten on every

@@ -823,7 +823,7 @@ public static class ModConfig
             // example, the stone settings look up ("10 - Material Physical Properties",
             // "Stone_HeatCapacity").
             ConfigDefinition oldDef1 = new(legacySection, legacyKey ?? key);
-            if (config.TryGetEntry(oldDef1, out ConfigEntry<T>? oldEntry1))
+            if (TryGetLegacyEntry(config, oldDef1, defaultValue, out ConfigEntry<T>? oldEntry1))
             {
                 // The old value replaces the default passed to config.Bind. It therefore applies
                 // only when the new section and key hold no stored value yet. It also becomes the
@@ -845,7 +845,7 @@ public static class ModConfig
                 // then the current key. RaycastPowerCampfire gives no legacyKey2, so it looks up
                 // ("5 - Heat Sources (Watts)", "FireOutput_Campfire").
                 ConfigDefinition oldDef2 = new(legacySection2, legacyKey2 ?? legacyKey ?? key);
-                if (config.TryGetEntry(oldDef2, out ConfigEntry<T>? oldEntry2))
+                if (TryGetLegacyEntry(config, oldDef2, defaultValue, out ConfigEntry<T>? oldEntry2))
                 {
                     defaultValue = oldEntry2.Value;
                     config.Remove(oldDef2);
@@ -872,9 +872,30 @@ public static class ModConfig
     }
 
     /// <summary>
-    /// Removes every definition in config.Keys that Bind has not recorded. This covers old
-    /// locations that were read during migration and any other entry on this ConfigFile. Call it
-    /// only after the last Bind; any setting bound before this point by other means is deleted.
+    /// BepInEx keeps values read from the file under definitions not bound yet in its non-public
+    /// OrphanedEntries, which TryGetEntry, Keys and Remove do not see.
+    /// </summary>
+    private static Dictionary<ConfigDefinition, string> OrphanedEntries(ConfigFile config) =>
+        (Dictionary<ConfigDefinition, string>)HarmonyLib.AccessTools.Property(typeof(ConfigFile), "OrphanedEntries").GetValue(config);
+
+    /// <summary>
+    /// Binding an old definition that only the file holds takes its stored value over, so
+    /// TryGetEntry then finds it.
+    /// </summary>
+    private static bool TryGetLegacyEntry<T>(ConfigFile config, ConfigDefinition definition, T defaultValue, out ConfigEntry<T>? entry)
+    {
+        if (OrphanedEntries(config).ContainsKey(definition))
+        {
+            config.Bind(definition, defaultValue);
+        }
+        return config.TryGetEntry(definition, out entry);
+    }
+
+    /// <summary>
+    /// Removes every definition in config.Keys that Bind has not recorded, and every value the
+    /// file holds under a definition nothing bound. This covers old locations that were read
+    /// during migration and any other entry on this ConfigFile. Call it only after the last Bind;
+    /// any setting bound before this point by other means is deleted.
     /// </summary>
     private static void PurgeHistoricalKeys(ConfigFile config)
     {
@@ -888,10 +909,13 @@ public static class ModConfig
                 toRemove.Add(def);
             }
         }
+        Dictionary<ConfigDefinition, string> orphans = OrphanedEntries(config);
+        toRemove.AddRange(orphans.Keys);
 
         foreach (ConfigDefinition def in toRemove)
         {
             config.Remove(def);
+            orphans.Remove(def);
         }
 
         // The file is saved only when something was removed, so a start with nothing stale does

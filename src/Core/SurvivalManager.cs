@@ -175,8 +175,9 @@ namespace VikingClimate.Core
             }
             else
             {
-                // If no warmth key is stored or it fails to parse, BodyWarmth keeps its current
-                // value, which is 22 on a fresh state.
+                // If no warmth key is stored or it fails to parse, BodyWarmth starts at a fresh
+                // state's value, 22, not at the previous character's.
+                CurrentState.BodyWarmth = new SurvivalState().BodyWarmth;
                 CurrentState.LoadFromPlayer(player);
                 VikingClimatePlugin.Log.LogInfo($"Loaded survival state for '{player.GetPlayerName()}': BodyWarmth={CurrentState.BodyWarmth:F1}°C");
             }

@@ -129,10 +129,10 @@ namespace VikingClimate.UI
                 try
                 {
                     Assembly assembly = Assembly.GetExecutingAssembly();
-                    // Built from the raw relativePath with ".png" always appended, so a path
-                    // already ending in ".png" looks for a name ending in ".png.png". For example,
-                    // "icons/header" becomes "VikingClimate.assets.icons.header.png".
-                    string resourceName = "VikingClimate.assets." + relativePath.Replace('/', '.').Replace('\\', '.') + ".png";
+                    // Built from the raw relativePath with ".png" appended unless it already ends
+                    // in ".png". For example, "icons/header" becomes
+                    // "VikingClimate.assets.icons.header.png".
+                    string resourceName = "VikingClimate.assets." + relativePath.Replace('/', '.').Replace('\\', '.') + (relativePath.EndsWith(".png", StringComparison.OrdinalIgnoreCase) ? "" : ".png");
                     
                     using Stream? stream = assembly.GetManifestResourceStream(resourceName);
                     if (stream != null)
@@ -165,6 +165,7 @@ namespace VikingClimate.UI
                 return texture;
             }
 
+            UnityEngine.Object.Destroy(texture);
             return null;
         }
     }

@@ -225,6 +225,7 @@ namespace VikingClimate.UI
             else
             {
                 VikingClimatePlugin.Log.LogWarning($"[ClimateAssetLoader] ImageConversion.LoadImage failed for '{relativePath}' ({bytes.Length} bytes from {source}).");
+                Object.Destroy(tex);
                 return null;
             }
         }

@@ -558,11 +558,12 @@ namespace VikingClimate.UI
 
             if (_ambientMarkerRect != null)
             {
-                // Match the re-anchored main glass capillary coordinates exactly
-                float finalMainYAnchor = 17.963636f;
-                float finalMainHeightAnchor = 113.30909f;
-                // Worked example: an ambient of 21.5° gives ambFill = (21.5 + 12) / 67 = 0.5, so
-                // arrowY = 17.963636 + 113.30909 * 0.5 ≈ 74.6, the middle of the inset fill area.
+                // Match the body fill's span from Init, custom or fallback, exactly
+                float finalMainYAnchor = _bodyFillRect.anchoredPosition.y;
+                float finalMainHeightAnchor = _bodyFillRect.sizeDelta.y;
+                // Worked example with a custom back sprite: an ambient of 21.5° gives ambFill =
+                // (21.5 + 12) / 67 = 0.5, so arrowY = 17.963636 + 113.30909 * 0.5 ≈ 74.6, the
+                // middle of the inset fill area.
                 float arrowY = finalMainYAnchor + (finalMainHeightAnchor * ambFill);
                 _ambientMarkerRect.anchoredPosition = new Vector2(ColumnWidth, arrowY);
             }
@@ -582,12 +583,12 @@ namespace VikingClimate.UI
 
         private static string FormatTemp(float val)
         {
-            // The ±0.4 dead zone keeps values that would round to zero from showing as "+0°" or
-            // "-0°". For example, 0.3 shows "0°" and 0.6 shows "+1°".
-            if (val > 0.4f) return $"+{val:F0}°";
+            // The ±0.5 dead zone keeps values that would round to zero from showing as "+0°" or
+            // "-0°". For example, 0.45 shows "0°" and 0.6 shows "+1°".
+            if (val > 0.5f) return $"+{val:F0}°";
             // The F0 format already adds the minus sign, so only positive values get an explicit
             // "+".
-            if (val < -0.4f) return $"{val:F0}°";
+            if (val < -0.5f) return $"{val:F0}°";
             return "0°";
         }
 

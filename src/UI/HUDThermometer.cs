@@ -411,7 +411,7 @@ namespace VikingClimate.UI
             // fillY.
             _bodyFillRect.pivot = new Vector2(0.5f, 0f);
 
-            // The custom-backing values here must match the marker span hard-coded in LateUpdate.
+            // LateUpdate places the ambient marker over this same span.
             float fillX = hasCustomBack ? 17.307692f : 18f;
             float fillY = hasCustomBack ? 17.963636f : 28f;
             float fillHeight = hasCustomBack ? 113.30909f : 104f;
@@ -800,12 +800,11 @@ namespace VikingClimate.UI
 
             if (_ambientMarkerRect != null)
             {
-                // These are the custom-backing fill values from Init, so the marker always travels
-                // from 17.963636 to about 131.27, whichever backing was built. Keep them equal to
-                // fillY and fillHeight there. Example: ambient 17° gives (17 + 12) / 67 = 0.433,
-                // so the marker sits at 17.96 + 0.433 × 113.31 ≈ 67.0.
-                float fillY = 17.963636f;
-                float fillHeight = 113.30909f;
+                // The marker travels the body fill's span from Init, so it matches the scale of
+                // whichever backing was built. Example with the custom backing: ambient 17° gives
+                // (17 + 12) / 67 = 0.433, so the marker sits at 17.96 + 0.433 × 113.31 ≈ 67.0.
+                float fillY = _bodyFillRect.anchoredPosition.y;
+                float fillHeight = _bodyFillRect.sizeDelta.y;
                 float markerY = fillY + (fillHeight * ambientNormalized);
                 _ambientMarkerRect.anchoredPosition = new Vector2(ColumnWidth, markerY);
             }
@@ -824,10 +823,10 @@ namespace VikingClimate.UI
 
         private static string FormatTemp(float val)
         {
-            // Positives get an explicit plus sign, and values from −0.4 to 0.4 read "0°".
-            // Examples: 3.6 gives "+4°" and −7.2 gives "-7°".
-            if (val > 0.4f) return $"+{val:F0}°";
-            if (val < -0.4f) return $"{val:F0}°";
+            // Positives get an explicit plus sign, and values from −0.5 to 0.5, which round to
+            // zero, read "0°". Examples: 3.6 gives "+4°" and −7.2 gives "-7°".
+            if (val > 0.5f) return $"+{val:F0}°";
+            if (val < -0.5f) return $"{val:F0}°";
             return "0°";
         }
 

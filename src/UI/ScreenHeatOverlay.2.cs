@@ -22,6 +22,8 @@ namespace VikingClimate.UI
         private Image _overlayImage;
         private float _currentAlpha;
         private float _currentCameraDistort;
+        // Whether this overlay turned the camera effect on; only then does it turn it off.
+        private bool _drivesCameraDistort;
 
         public static void AttachToHud(Hud hud)
         {
@@ -145,7 +147,7 @@ namespace VikingClimate.UI
 
         /// <summary>
         /// Drives the camera's own heat effect. Intensity at or below 0.005 disables the component
-        /// entirely instead of leaving it running at near zero.
+        /// entirely instead of leaving it running at near zero, once, if this overlay enabled it.
         /// </summary>
         private void UpdateCameraDistortion(float intensity)
         {
@@ -164,8 +166,9 @@ namespace VikingClimate.UI
                 // The pulse can push intensity above the lerp range, so it is clamped to 0..1
                 // before writing.
                 hde.m_intensity = Mathf.Clamp01(intensity);
+                _drivesCameraDistort = true;
             }
-            else
+            else if (_drivesCameraDistort)
             {
                 // Intensity is zeroed before disabling so a later re-enable does not start from a
                 // stale value.
@@ -174,6 +177,7 @@ namespace VikingClimate.UI
                 {
                     hde.enabled = false;
                 }
+                _drivesCameraDistort = false;
             }
         }
 

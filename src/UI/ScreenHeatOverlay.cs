@@ -18,6 +18,8 @@ public class ScreenHeatOverlay : MonoBehaviour
     private Image _overlayImage;
     private float _currentAlpha = 0f;
     private float _currentCameraDistort = 0f;
+    /// <summary>Whether this overlay turned the camera effect on; only then does it turn it off.</summary>
+    private bool _drivesCameraDistort;
 
     public static void AttachToHud(Hud hud)
     {
@@ -84,7 +86,7 @@ public class ScreenHeatOverlay : MonoBehaviour
 
         Player player = Player.m_localPlayer;
         // ResetEffects zeroes the fade state at once, so the tint and distortion vanish without
-        // fading out, and the camera effect is turned off.
+        // fading out, and the camera effect this overlay drove is turned off.
         if (isDisabled || player == null || player.IsDead() || Hud.IsUserHidden())
         {
             ResetEffects();
@@ -148,8 +150,9 @@ public class ScreenHeatOverlay : MonoBehaviour
     }
 
     /// <summary>
-    /// Writes the effect held by GameCamera every frame. At or below 0.005 its intensity is zeroed
-    /// and it is disabled; above that it is enabled with intensity clamped to 0..1.
+    /// Writes the effect held by GameCamera every frame. Above 0.005 it is enabled with intensity
+    /// clamped to 0..1; at or below that, once, its intensity is zeroed and it is disabled, after
+    /// which the game's own use of the effect is left alone.
     /// </summary>
     private void UpdateCameraDistortion(float intensity)
     {
@@ -168,14 +171,16 @@ public class ScreenHeatOverlay : MonoBehaviour
                 effect.enabled = true;
             }
             effect.m_intensity = Mathf.Clamp01(intensity);
+            _drivesCameraDistort = true;
         }
-        else
+        else if (_drivesCameraDistort)
         {
             effect.m_intensity = 0f;
             if (effect.enabled)
             {
                 effect.enabled = false;
             }
+            _drivesCameraDistort = false;
         }
     }
 

@@ -88,6 +88,12 @@ namespace VikingClimate.UI
                 return;
             }
 
+            // Turning the highlight setting off removes the highlights already on screen.
+            if (!ModConfig.HighlightConnectedPieces.Value && m_highlightedObjects.Count > 0)
+            {
+                ClearHighlights();
+            }
+
             // The out values are only used when this returns true; both false paths fall through
             // to ResetSelection.
             if (ThermalGraphManager.Instance.GetCrosshairPieceInfo(Player.m_localPlayer, out var hovered, out var neighbors, out var hitSource, out var firePieces))
@@ -122,9 +128,10 @@ namespace VikingClimate.UI
                     if (ModConfig.DebugInstantConduction != null && ModConfig.DebugInstantConduction.Value)
                     {
                         float outdoor = SurvivalManager.CurrentState.Breakdown.OutdoorAmbient;
-                        // A zero outdoor value is treated as "not set" and replaced with ambient.
-                        // A real 0 °C outdoor reading is therefore also replaced.
-                        if (outdoor == 0f) outdoor = SurvivalManager.CurrentState.AmbientTemperature;
+                        // A zero outdoor value is treated as "not set" and replaced with ambient
+                        // less fire warmth, as in OnGUI. A real 0 °C outdoor reading is therefore
+                        // also replaced.
+                        if (outdoor == 0f) outdoor = SurvivalManager.CurrentState.AmbientTemperature - SurvivalManager.CurrentState.FireWarmth;
                         
                         DwellingThermalProfile profile = ThermalGraphManager.Instance.GetDwellingProfile(hovered, outdoor);
                         m_activeDwellingProfile = profile;
@@ -348,8 +355,8 @@ namespace VikingClimate.UI
             float outdoorWeather = SurvivalManager.CurrentState.Breakdown.OutdoorAmbient;
             if (outdoorWeather == 0f)
             {
-                // This fallback subtracts fire warmth, but Update's fallback for the dwelling
-                // profile does not. The two panels can therefore use different outdoor values.
+                // This fallback subtracts fire warmth, as Update's fallback for the dwelling
+                // profile does, so both use the same outdoor value.
                 outdoorWeather = SurvivalManager.CurrentState.AmbientTemperature - SurvivalManager.CurrentState.FireWarmth;
             }
 

@@ -144,6 +144,12 @@ namespace VikingClimate.UI
                 return;
             }
 
+            // Turning the highlight setting off removes the highlights on screen, except a lock's.
+            if (!ModConfig.HighlightConnectedPieces.Value && m_lockedHeatSource == null && m_highlightedObjects.Count > 0)
+            {
+                ClearHighlights();
+            }
+
             // Retrieve new selection from ThermalGraphManager
             if (ThermalGraphManager.Instance.GetCrosshairPieceInfo(
                 Player.m_localPlayer,
@@ -162,7 +168,7 @@ namespace VikingClimate.UI
                     m_activeFireImpacted.Clear();
                     m_activeFireImpacted.AddRange(fireImpacted);
 
-                    // When this is off, the highlights already on screen are left as they are.
+                    // When this is off, no new highlights are drawn; only a lock's stay on screen.
                     if (ModConfig.HighlightConnectedPieces.Value)
                     {
                         ApplyHeatSourceHighlights(heatSource, fireImpacted);
@@ -189,11 +195,11 @@ namespace VikingClimate.UI
                     {
                         float outdoorWeather = SurvivalManager.CurrentState.Breakdown.OutdoorAmbient;
                         // Exactly 0 is treated as "no reading" and falls back to
-                        // AmbientTemperature, so a real 0 °C outdoor value also takes the
-                        // fallback. OnGUI's own fallback also subtracts FireWarmth.
+                        // AmbientTemperature less FireWarmth, as in OnGUI, so a real 0 °C outdoor
+                        // value also takes the fallback.
                         if (outdoorWeather == 0f)
                         {
-                            outdoorWeather = SurvivalManager.CurrentState.AmbientTemperature;
+                            outdoorWeather = SurvivalManager.CurrentState.AmbientTemperature - SurvivalManager.CurrentState.FireWarmth;
                         }
 
                         // Recomputed on every hovered frame while graph mode is on.
@@ -659,8 +665,7 @@ namespace VikingClimate.UI
 
             PieceThermalNode targetNode = m_activeHovered;
             float outdoorWeather = SurvivalManager.CurrentState.Breakdown.OutdoorAmbient;
-            // This fallback also subtracts FireWarmth from the ambient value, while the one in
-            // Update does not.
+            // This fallback subtracts FireWarmth from the ambient value, as the one in Update does.
             if (outdoorWeather == 0f) outdoorWeather = SurvivalManager.CurrentState.AmbientTemperature - SurvivalManager.CurrentState.FireWarmth;
 
             // Connected Dwelling Profile inspection mode active!

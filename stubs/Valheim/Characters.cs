@@ -437,6 +437,7 @@ public class ItemDrop : MonoBehaviour
         public enum ItemType
         {
             None = 0,
+            OneHandedWeapon = 3,
             Helmet = 6,
             Chest = 7,
             Legs = 11,

@@ -296,6 +296,7 @@ namespace VikingClimate.Tests
             p.EquipItem(wolf);
             p.GetInventory().AddItem(wolf);
             p.GetInventory().AddItem(Item("$item_cape_lox", ItemDrop.ItemData.ItemType.Shoulder));
+            p.EquipItem(Item("$item_sword_iron", ItemDrop.ItemData.ItemType.OneHandedWeapon, "SwordIron"));
             Assert.Equal(0.30f, GearInsulationRegistry.CalculatePlayerInsulation(p, out bool mead), 3); // prefab name wins over token
             Assert.False(mead);
 

@@ -197,6 +197,20 @@ namespace VikingClimate.Tests
         }
 
         [Fact]
+        public void Relaxation_SettledGraphWakesWhenTheAmbientMoves()
+        {
+            World.Start();
+            Piece wall = Build("wood_wall", new Vector3(8f, 1.5f, 0f), new Vector3(0.2f, 3f, 4f));
+            World.Run(40f, 1f);
+            Assert.False(G.IsCycleActive);
+            float settled = Node(wall).CurrentTemperature;
+            ModConfig.DebugFreezeAmbientTemp.Value = true;
+            ModConfig.DebugForcedAmbientTemp.Value = settled - 10f;
+            World.Run(10f, 1f);
+            Assert.True(Node(wall).CurrentTemperature < settled - 0.5f);
+        }
+
+        [Fact]
         public void Dwelling_ClosedHutShelters_OpenShedAndRooflessBoxDoNot()
         {
             (bool sheltered, float ratio, string source) Probe(Action<Player> build)

@@ -257,6 +257,11 @@ namespace VikingClimate.Tests
             ModConfig.HyperthermiaDamageRate.Value = 0f;
             World.Run(2f, 0.5f);
             Assert.Equal(hits, p.m_hitCount);
+
+            Hold(-20f);
+            p.m_health = 1.2f;
+            World.Run(2f, 0.5f);
+            Assert.Equal(1f, p.m_health, 3);
         }
 
         [Fact]

@@ -65,7 +65,7 @@ namespace VikingClimate.Tests
             SurvivalState s = SurvivalManager.CurrentState;
             Assert.Equal($"{s.BodyWarmth:F0}°", Child<TMP_Text>(hud, "BodyText").text);
             Assert.Equal((s.BodyWarmth + 12f) / 67f, Child<Image>(hud, "BodyFill").fillAmount, 3);
-            Assert.Equal(17.963636f + 113.30909f * (s.AmbientTemperature + 12f) / 67f, Child<RectTransform>(hud, "AmbientIndicator").anchoredPosition.y, 2);
+            Assert.Equal(28f + 104f * (s.AmbientTemperature + 12f) / 67f, Child<RectTransform>(hud, "AmbientIndicator").anchoredPosition.y, 2);
             AssertColor(TemperatureSystem.GetTemperatureColor(s.BodyWarmth), Child<Image>(hud, "ThermalIcon").color);
 
             RectTransform rect = hud.GetComponent<RectTransform>();
@@ -97,6 +97,12 @@ namespace VikingClimate.Tests
             Assert.Equal(Mathf.Lerp(0.02f, 0.1f, 5f / 20f), frost.color.a, 3);
             Assert.False(heat.enabled);
             Assert.False(shimmer.enabled);
+            // the game's own heat shimmer is left alone while the body is not hot
+            shimmer.enabled = true;
+            shimmer.m_intensity = 0.6f;
+            World.Run(0.5f);
+            Assert.True(shimmer.enabled);
+            Assert.Equal(0.6f, shimmer.m_intensity);
 
             Pin(42f, 42f);
             World.Run(1f);

@@ -160,9 +160,10 @@ public static class AmbientTemperatureCalculator {
         }
 
         // Heat Source Calculation
-        float fireWarmth = CalculateFireWarmth(player, pos, false, out string fireDesc, out List<string> heatSources);
-        // Reached outdoors, in caves, or in non-Graph modes, so dwelling heat is reported as off.
-        breakdown.IsSheltered = false;
+        float fireWarmth = CalculateFireWarmth(player, pos, inShelter, out string fireDesc, out List<string> heatSources);
+        // Reached outdoors, in caves, or in non-Graph modes, so dwelling heat is reported as off;
+        // shelter stays as the player's own.
+        breakdown.IsSheltered = inShelter;
         breakdown.IsDwellingHeatActive = false;
         breakdown.FireWarmthDelta = fireWarmth;
         breakdown.FireSourceDescription = fireDesc;

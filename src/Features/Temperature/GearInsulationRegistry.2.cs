@@ -99,8 +99,8 @@ public static class GearInsulationRegistry
     }
 
     /// <summary>
-    /// Lookup order: the explicit table, then frost resistance on the item, then name keywords; the
-    /// first match wins.
+    /// Lookup order: the explicit table, then frost resistance on the item, then name keywords for
+    /// armour slots only; the first match wins.
     /// </summary>
     public static float GetItemInsulation(string name, ItemDrop.ItemData.SharedData shared)
     {
@@ -126,6 +126,13 @@ public static class GearInsulationRegistry
                     }
                 }
             }
+        }
+
+        // Weapons, shields, tools and other non-armour items get no keyword insulation.
+        if (shared.m_itemType != ItemDrop.ItemData.ItemType.Chest && shared.m_itemType != ItemDrop.ItemData.ItemType.Legs &&
+            shared.m_itemType != ItemDrop.ItemData.ItemType.Helmet && shared.m_itemType != ItemDrop.ItemData.ItemType.Shoulder)
+        {
+            return 0f;
         }
 
         // Keyword-based fallback

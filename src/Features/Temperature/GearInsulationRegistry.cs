@@ -199,8 +199,8 @@ namespace VikingClimate.Features.Temperature
 
         /// <summary>
         /// Tries each source in order and returns the first match: exact key, key without
-        /// "(Clone)", name token, localized name, frost resistance on the item, name keywords, item
-        /// type. If nothing matches, the result is 0.
+        /// "(Clone)", name token, localized name, frost resistance on the item, then for armour
+        /// slots only name keywords and item type. If nothing matches, the result is 0.
         /// </summary>
         public static float GetItemInsulation(string name, ItemDrop.ItemData.SharedData? shared)
         {
@@ -255,6 +255,13 @@ namespace VikingClimate.Features.Temperature
                         }
                     }
                 }
+            }
+
+            // Weapons, shields, tools and other non-armour items get no keyword or slot insulation.
+            if (shared != null && shared.m_itemType != ItemDrop.ItemData.ItemType.Chest && shared.m_itemType != ItemDrop.ItemData.ItemType.Legs &&
+                shared.m_itemType != ItemDrop.ItemData.ItemType.Helmet && shared.m_itemType != ItemDrop.ItemData.ItemType.Shoulder)
+            {
+                return 0.0f;
             }
 
             // Joins the key, the token and the localized name into one lowercase string, so the
@@ -375,7 +382,7 @@ namespace VikingClimate.Features.Temperature
                 return 0.05f;
             }
 
-            // Last resort by slot. Types not listed here, such as weapons, fall through to 0.
+            // Last resort by slot.
             if (shared != null)
             {
                 switch (shared.m_itemType)

@@ -250,9 +250,10 @@ namespace VikingClimate.Features.Temperature
                         // The timer resets to zero instead of subtracting the interval, so
                         // leftover time is lost and a large dt still yields just one hit.
                         _damageTickTimer = 0f;
-                        // Damage per hit equals the per-second rate times the 1-second interval;
-                        // for example a rate of 2 deals 2 per hit.
-                        float damage = ModConfig.HypothermiaDamageRate.Value * DamageTickInterval;
+                        // Damage per hit equals the per-second rate times the 1-second interval,
+                        // cut to what is left above 1 health; for example a rate of 2 deals 2 per
+                        // hit at 10 health.
+                        float damage = Mathf.Min(ModConfig.HypothermiaDamageRate.Value * DamageTickInterval, player.GetHealth() - 1.0f);
                         HitData hit = new HitData();
                         hit.m_damage.m_damage = damage;
                         hit.m_point = player.transform.position;
@@ -270,7 +271,7 @@ namespace VikingClimate.Features.Temperature
                     if (_damageTickTimer >= DamageTickInterval)
                     {
                         _damageTickTimer = 0f;
-                        float damage = ModConfig.HyperthermiaDamageRate.Value * DamageTickInterval;
+                        float damage = Mathf.Min(ModConfig.HyperthermiaDamageRate.Value * DamageTickInterval, player.GetHealth() - 1.0f);
                         HitData hit = new HitData();
                         hit.m_damage.m_damage = damage;
                         hit.m_point = player.transform.position;

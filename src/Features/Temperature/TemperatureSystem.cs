@@ -240,7 +240,7 @@ namespace VikingClimate.Features.Temperature
             if (newTier == "SE_Hypothermia")
             {
                 // No damage tick starts once health is 1 or below, or while the configured rate is
-                // 0.
+                // 0, and a tick takes health down to 1 at most.
                 if (ModConfig.HypothermiaDamageRate.Value > 0f && player.GetHealth() > 1f)
                 {
                     _damageTickTimer += dt;
@@ -249,7 +249,7 @@ namespace VikingClimate.Features.Temperature
                         // The timer resets to 0 rather than subtracting the interval, so a long
                         // frame still yields one tick.
                         _damageTickTimer = 0f;
-                        float damageVal = ModConfig.HypothermiaDamageRate.Value * DamageTickInterval;
+                        float damageVal = Mathf.Min(ModConfig.HypothermiaDamageRate.Value * DamageTickInterval, player.GetHealth() - 1f);
                         HitData hit = new HitData();
                         hit.m_damage.m_damage = damageVal;
                         hit.m_point = player.transform.position;
@@ -269,7 +269,7 @@ namespace VikingClimate.Features.Temperature
                     if (_damageTickTimer >= DamageTickInterval)
                     {
                         _damageTickTimer = 0f;
-                        float damageVal = ModConfig.HyperthermiaDamageRate.Value * DamageTickInterval;
+                        float damageVal = Mathf.Min(ModConfig.HyperthermiaDamageRate.Value * DamageTickInterval, player.GetHealth() - 1f);
                         HitData hit = new HitData();
                         hit.m_damage.m_damage = damageVal;
                         hit.m_point = player.transform.position;

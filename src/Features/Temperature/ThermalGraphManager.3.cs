@@ -46,6 +46,8 @@ namespace VikingClimate.Features.Temperature
         
         // Reusable zero-allocation buffer for spatial adjacency resolution
         private static readonly Collider[] s_tempNeighbors = new Collider[64];
+        // The dwelling walk's own buffer: RegisterPiece refills s_tempNeighbors while the walk reads its hits.
+        private static readonly Collider[] s_dwellingNeighbors = new Collider[64];
 
         private static ThermalGraphManager s_instance;
         public static ThermalGraphManager Instance => s_instance ?? (s_instance = new ThermalGraphManager());
@@ -84,6 +86,8 @@ namespace VikingClimate.Features.Temperature
         private int m_cycleStepsRemaining = 25; // Initial active grace window in 1s steps
         private Vector3 m_lastScanPosition = Vector3.positiveInfinity;
         private float m_lastAmbientTemp = 10f;
+        /// <summary>The ambient of the last relaxation step; a settled graph wakes when it moves away.</summary>
+        private float m_cycleAmbientTemp = 10f;
         private float m_zdoSyncTimer;
 
         public bool IsCycleActive => m_isCycleActive;
@@ -305,6 +309,11 @@ namespace VikingClimate.Features.Temperature
                 else if (m_isCycleActive)
                 {
                     StepRelaxationIteration(ambientTemp);
+                    m_cycleAmbientTemp = ambientTemp;
+                }
+                else if (Mathf.Abs(ambientTemp - m_cycleAmbientTemp) > 0.5f)
+                {
+                    WakeCycle();
                 }
             }
 
@@ -1704,13 +1713,13 @@ namespace VikingClimate.Features.Temperature
                 int hits = Physics.OverlapBoxNonAlloc(
                     searchBounds.center,
                     searchBounds.extents,
-                    s_tempNeighbors,
+                    s_dwellingNeighbors,
                     Quaternion.identity,
                     m_pieceLayerMask);
 
                 for (int h = 0; h < hits; h++)
                 {
-                    Collider col = s_tempNeighbors[h];
+                    Collider col = s_dwellingNeighbors[h];
                     if (col == null) continue;
 
                     Piece otherPiece = col.GetComponentInParent<Piece>();

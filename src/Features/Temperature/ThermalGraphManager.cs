@@ -81,6 +81,8 @@ namespace VikingClimate.Features.Temperature
         private float m_zdoSyncTimer = 0f;
         private Vector3 m_lastScanPosition = Vector3.positiveInfinity;
         private float m_lastAmbientTemp = 10f;
+        /// <summary>The ambient of the last relaxation step; a settled graph wakes when it moves away.</summary>
+        private float m_cycleAmbientTemp = 10f;
 
         // ─── LayerMasks ─────────────────────────────────────────────────────────
         private int m_pieceLayerMask;
@@ -324,6 +326,11 @@ namespace VikingClimate.Features.Temperature
                 else if (m_isCycleActive)
                 {
                     StepRelaxationIteration(ambientTemp);
+                    m_cycleAmbientTemp = ambientTemp;
+                }
+                else if (Mathf.Abs(ambientTemp - m_cycleAmbientTemp) > 0.5f)
+                {
+                    WakeCycle();
                 }
             }
 

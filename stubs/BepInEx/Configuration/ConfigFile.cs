@@ -1,7 +1,7 @@
 // Stand-in for BepInEx 5's configuration (BepInEx.Configuration): a .cfg settings file. Values read
-// from the file wait, as text, until a setting is bound under their definition; until then they
-// are already visible to TryGetEntry (which binds them with the asked type), Keys and Remove,
-// and Save writes them back unchanged unless they were removed.
+// from the file wait, as text, in the non-public OrphanedEntries until a setting is bound under
+// their definition; TryGetEntry, Keys and Remove see bound settings only, and Save writes the
+// waiting values back unchanged.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -13,7 +13,6 @@ namespace BepInEx.Configuration
     public class ConfigFile
     {
         private readonly Dictionary<ConfigDefinition, ConfigEntryBase> _entries = new Dictionary<ConfigDefinition, ConfigEntryBase>();
-        private readonly Dictionary<ConfigDefinition, string> _unboundValues = new Dictionary<ConfigDefinition, string>();
         private readonly BepInPlugin _ownerMetadata;
 
         public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null)
@@ -41,6 +40,8 @@ namespace BepInEx.Configuration
 
         public string ConfigFilePath { get; }
 
+        private Dictionary<ConfigDefinition, string> OrphanedEntries { get; } = new Dictionary<ConfigDefinition, string>();
+
         /// <summary>When on (the default), Bind and every value change write the file.</summary>
         public bool SaveOnConfigSet { get; set; } = true;
 
@@ -50,8 +51,8 @@ namespace BepInEx.Configuration
         /// <summary>Raised after Reload read the file again.</summary>
         public event EventHandler ConfigReloaded;
 
-        /// <summary>Bound definitions and definitions read from the file but not bound yet.</summary>
-        public ICollection<ConfigDefinition> Keys => _entries.Keys.Concat(_unboundValues.Keys).ToList();
+        /// <summary>Bound definitions.</summary>
+        public ICollection<ConfigDefinition> Keys => _entries.Keys.ToList();
 
         public ConfigEntryBase this[ConfigDefinition key] => _entries[key];
 
@@ -83,10 +84,10 @@ namespace BepInEx.Configuration
             var entry = new ConfigEntry<T>(this, configDefinition, defaultValue, configDescription);
             _entries[configDefinition] = entry;
 
-            if (_unboundValues.TryGetValue(configDefinition, out string text))
+            if (OrphanedEntries.TryGetValue(configDefinition, out string text))
             {
                 // The stored text wins over the default; text that does not parse keeps the default.
-                _unboundValues.Remove(configDefinition);
+                OrphanedEntries.Remove(configDefinition);
                 if (ConfigValueText.TryFromText(text, typeof(T), out object parsed))
                 {
                     entry.SetWithoutEvents((T)parsed);
@@ -100,42 +101,25 @@ namespace BepInEx.Configuration
             return entry;
         }
 
-        /// <summary>
-        /// Finds the setting under the definition. A value read from the file but not bound yet is
-        /// bound here as T (its default being the stored value); false when it is bound as another
-        /// type or its text does not parse as T.
-        /// </summary>
+        /// <summary>Finds the bound setting under the definition; false when none is bound as T.</summary>
         public bool TryGetEntry<T>(ConfigDefinition configDefinition, out ConfigEntry<T> entry)
         {
-            if (_entries.TryGetValue(configDefinition, out ConfigEntryBase existing))
-            {
-                entry = existing as ConfigEntry<T>;
-                return entry != null;
-            }
-            if (_unboundValues.TryGetValue(configDefinition, out string text)
-                && ConfigValueText.CanConvert(typeof(T))
-                && ConfigValueText.TryFromText(text, typeof(T), out object parsed))
-            {
-                entry = Bind(configDefinition, (T)parsed, null);
-                return true;
-            }
-            entry = null;
-            return false;
+            _entries.TryGetValue(configDefinition, out ConfigEntryBase existing);
+            entry = existing as ConfigEntry<T>;
+            return entry != null;
         }
 
-        /// <summary>Forgets the setting (bound or only read from the file); the next Save leaves it out.</summary>
+        /// <summary>Forgets the bound setting; the next Save leaves it out.</summary>
         public bool Remove(ConfigDefinition key)
         {
-            bool removedEntry = _entries.Remove(key);
-            bool removedValue = _unboundValues.Remove(key);
-            return removedEntry || removedValue;
+            return _entries.Remove(key);
         }
 
         /// <summary>Reads the file again: bound settings take the stored values, others are kept as text.</summary>
         public void Reload()
         {
             Dictionary<ConfigDefinition, string> values = Parse(File.ReadAllLines(ConfigFilePath));
-            _unboundValues.Clear();
+            OrphanedEntries.Clear();
             bool saveOnSet = SaveOnConfigSet;
             SaveOnConfigSet = false;
             try
@@ -148,7 +132,7 @@ namespace BepInEx.Configuration
                     }
                     else
                     {
-                        _unboundValues[pair.Key] = pair.Value;
+                        OrphanedEntries[pair.Key] = pair.Value;
                     }
                 }
             }
@@ -212,7 +196,7 @@ namespace BepInEx.Configuration
             }
 
             var lines = _entries.Select(e => (def: e.Key, entry: e.Value, text: e.Value.GetSerializedValue()))
-                .Concat(_unboundValues.Select(v => (def: v.Key, entry: (ConfigEntryBase)null, text: v.Value)));
+                .Concat(OrphanedEntries.Select(v => (def: v.Key, entry: (ConfigEntryBase)null, text: v.Value)));
             foreach (var section in lines.GroupBy(l => l.def.Section).OrderBy(g => g.Key, StringComparer.Ordinal))
             {
                 writer.WriteLine("[" + section.Key + "]");

@@ -311,9 +311,9 @@ namespace VikingClimate.Features.Temperature.Services
                 return impacted;
             }
 
-            // With nothing recorded yet, a full pass runs, which also fills ImpactedNodeIds for
-            // later calls.
-            PropagateConvectiveHeat(source, nodes, pieceLayerMask, recordOnly: false, impactedOut: impacted);
+            // With nothing recorded yet, a record-only pass runs: it adds no heat to the nodes, and
+            // fills ImpactedNodeIds for later calls.
+            PropagateConvectiveHeat(source, nodes, pieceLayerMask, recordOnly: true, impactedOut: impacted);
             return impacted;
         }
     }

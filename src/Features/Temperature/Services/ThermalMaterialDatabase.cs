@@ -339,8 +339,10 @@ namespace VikingClimate.Features.Temperature.Services
                 return new Bounds(piece.transform.position, Vector3.one);
             }
             
-            var b = cols[0].bounds;
-            for (int k = 1; k < cols.Length; k++)
+            // Bounds start at the first solid collider; with only triggers, the first collider is used.
+            int first = System.Array.FindIndex(cols, c => !c.isTrigger);
+            var b = cols[Mathf.Max(first, 0)].bounds;
+            for (int k = first + 1; k < cols.Length; k++)
             {
                 if (!cols[k].isTrigger)
                 {
