@@ -909,6 +909,7 @@ public static class ModConfig
                 toRemove.Add(def);
             }
         }
+
         Dictionary<ConfigDefinition, string> orphans = OrphanedEntries(config);
         toRemove.AddRange(orphans.Keys);
 
