@@ -875,8 +875,10 @@ public static class ModConfig
     /// BepInEx keeps values read from the file under definitions not bound yet in its non-public
     /// OrphanedEntries, which TryGetEntry, Keys and Remove do not see.
     /// </summary>
+    private static readonly System.Reflection.PropertyInfo s_orphanedEntries = HarmonyLib.AccessTools.Property(typeof(ConfigFile), "OrphanedEntries");
+
     private static Dictionary<ConfigDefinition, string> OrphanedEntries(ConfigFile config) =>
-        (Dictionary<ConfigDefinition, string>)HarmonyLib.AccessTools.Property(typeof(ConfigFile), "OrphanedEntries").GetValue(config);
+        (Dictionary<ConfigDefinition, string>)s_orphanedEntries.GetValue(config);
 
     /// <summary>
     /// Binding an old definition that only the file holds takes its stored value over, so
