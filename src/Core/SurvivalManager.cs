@@ -96,7 +96,7 @@ namespace VikingClimate.Core
             // The search takes the first piece in the 8 m radius whose Bed reports IsCurrent. That
             // bed is not necessarily the closest one.
             Piece.GetAllPiecesInRadius(spawnPos, 8f, nearby);
-            Bed nearestBed = null;
+            Bed currentBed = null;
             for (int i = 0; i < nearby.Count; i++)
             {
                 var p = nearby[i];
@@ -104,15 +104,15 @@ namespace VikingClimate.Core
                 var bed = p.GetComponent<Bed>();
                 if (bed != null && bed.IsCurrent())
                 {
-                    nearestBed = bed;
+                    currentBed = bed;
                     break;
                 }
             }
 
             float resetTemp;
-            if (nearestBed != null)
+            if (currentBed != null)
             {
-                var bedPos = nearestBed.transform.position;
+                var bedPos = currentBed.transform.position;
                 // The structure temperature is only used in StructuralGraph mode. In any other mode a
                 // bed spawn gets the same outdoor ambient as a stone spawn.
                 if (Configuration.ModConfig.ThermalMassSimulationMode.Value == Configuration.ThermalMassMode.StructuralGraph)
@@ -120,8 +120,8 @@ namespace VikingClimate.Core
                     // The scan runs before the average query, seeded with the outdoor ambient, and
                     // both use the bed position. A NaN average falls back to defaultStart.
                     Features.Temperature.ThermalGraphManager.Instance.ScanNearbyPieces(bedPos, defaultStart);
-                    var stats = Features.Temperature.ThermalGraphManager.Instance.GetAverageTemperatureAroundPoint(bedPos, 8f);
-                    resetTemp = !float.IsNaN(stats) ? stats : defaultStart;
+                    var averageTemp = Features.Temperature.ThermalGraphManager.Instance.GetAverageTemperatureAroundPoint(bedPos, 8f);
+                    resetTemp = !float.IsNaN(averageTemp) ? averageTemp : defaultStart;
                 }
                 else
                 {

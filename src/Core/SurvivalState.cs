@@ -128,8 +128,8 @@ namespace VikingClimate.Core
                 // Invariant culture matches the format SaveToPlayer writes, so a save made under
                 // one locale loads under another. Because the new key short-circuits the lookup,
                 // an unparseable new value does not fall back to the legacy key.
-                if (float.TryParse(rawWarmth, NumberStyles.Float, CultureInfo.InvariantCulture, out var warmthState))
-                    BodyWarmth = warmthState;
+                if (float.TryParse(rawWarmth, NumberStyles.Float, CultureInfo.InvariantCulture, out var parsedWarmth))
+                    BodyWarmth = parsedWarmth;
             }
         }
 

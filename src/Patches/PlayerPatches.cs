@@ -286,7 +286,7 @@ namespace VikingClimate.Patches
 
                 // Either the thermal graph's compound test or the game's own shelter test counts
                 // as indoors.
-                bool isInsideCompound = ThermalGraphManager.IsInsideCompound(player) || player.InShelter();
+                bool isInShelter = ThermalGraphManager.IsInsideCompound(player) || player.InShelter();
                 bool isNearCampfire = seMan.HaveStatusEffect(SEMan.s_statusEffectCampFire) ||
                                       EffectArea.IsPointInsideArea(player.transform.position, EffectArea.Type.Heat, 1f) != null;
 
@@ -296,13 +296,13 @@ namespace VikingClimate.Patches
                 float protectedMinTemp = Mathf.Min(ModConfig.RestingMinTemp.Value, ModConfig.ComfortMinTemp.Value);
                 float protectedMaxTemp = Mathf.Max(ModConfig.RestingMaxTemp.Value, ModConfig.ComfortMaxTemp.Value);
 
-                bool isProtectedComfortZone = isInsideCompound &&
+                bool isProtectedComfortZone = isInShelter &&
                                              (ambientTemp >= protectedMinTemp && ambientTemp <= protectedMaxTemp);
 
                 bool isInHeatSource = isNearCampfire || isProtectedComfortZone;
                 // Indoors at a comfortable temperature qualifies with no fire. Outdoors, a fire
                 // counts only while sitting.
-                bool isActivating = (isInsideCompound || (isNearCampfire && player.IsSitting())) && isInHeatSource;
+                bool isActivating = (isInShelter || (isNearCampfire && player.IsSitting())) && isInHeatSource;
                 if (isActivating)
                 {
                     // Adds up frame time. With a delay of 5 and 0.02 s frames, this turns true on

@@ -80,17 +80,17 @@ namespace VikingClimate.UI
                 // computed below would be meaningless.
                 if (smallRect != null && smallRect.gameObject.activeInHierarchy && smallRect.rect.width > 20f)
                 {
-                    // Despite the name, this is the minimap's left edge: anchored x minus the part
+                    // This is the minimap's left edge: anchored x minus the part
                     // of the width left of the pivot. With x −10, width 200 and pivot 1 it is
                     // −210, so targetX is −262. Given this thermometer's top-right pivot, that
                     // puts its right edge 52 units left of the map.
-                    float rightBound = smallRect.anchoredPosition.x - (smallRect.rect.width * smallRect.pivot.x);
+                    float minimapLeftEdge = smallRect.anchoredPosition.x - (smallRect.rect.width * smallRect.pivot.x);
                     // This is the minimap's top edge: anchored y plus the height above the pivot.
                     // With y −10, height 200 and pivot 1 it is −10, which gives targetY −14.
-                    float topBound = smallRect.anchoredPosition.y + (smallRect.rect.height * (1f - smallRect.pivot.y));
+                    float minimapTopEdge = smallRect.anchoredPosition.y + (smallRect.rect.height * (1f - smallRect.pivot.y));
 
-                    float targetX = rightBound - 52f;
-                    float targetY = topBound - 4f;
+                    float targetX = minimapLeftEdge - 52f;
+                    float targetY = minimapTopEdge - 4f;
 
                     return new Vector2(targetX, targetY);
                 }
@@ -502,8 +502,8 @@ namespace VikingClimate.UI
             _ambientMarkerImage.raycastTarget = false;
 
             // Get font from HUD text
-            TMP_Text mapTextSource = hud.m_healthText ?? hud.m_gpName ?? hud.m_actionName;
-            TMP_FontAsset fontAsset = mapTextSource != null ? mapTextSource.font : null;
+            TMP_Text hudTextSource = hud.m_healthText ?? hud.m_gpName ?? hud.m_actionName;
+            TMP_FontAsset fontAsset = hudTextSource != null ? hudTextSource.font : null;
             if (fontAsset == null)
             {
                 TMP_FontAsset[] allFonts = Resources.FindObjectsOfTypeAll<TMP_FontAsset>();
@@ -525,7 +525,7 @@ namespace VikingClimate.UI
             }
 
             // Ambient Badge Text on right of scale
-            _ambientBadgeText = CreateTextElement(markerGo, "AmbientBadge", fontAsset, mapTextSource, new Vector2(13f, 0f), new Vector2(46f, 20f), 13f);
+            _ambientBadgeText = CreateTextElement(markerGo, "AmbientBadge", fontAsset, hudTextSource, new Vector2(13f, 0f), new Vector2(46f, 20f), 13f);
             _ambientBadgeText.rectTransform.anchorMin = new Vector2(0f, 0.5f);
             _ambientBadgeText.rectTransform.anchorMax = new Vector2(0f, 0.5f);
             _ambientBadgeText.rectTransform.pivot = new Vector2(0f, 0.5f);
@@ -536,7 +536,7 @@ namespace VikingClimate.UI
             _ambientBadgeText.text = "17°";
 
             // --- 8. Numeric Body Temperature Display at bottom center of bulb cavity ---
-            _bodyText = CreateTextElement(gameObject, "BodyText", fontAsset, mapTextSource, new Vector2(18f, 9f), new Vector2(70f, 24f), 17f);
+            _bodyText = CreateTextElement(gameObject, "BodyText", fontAsset, hudTextSource, new Vector2(18f, 9f), new Vector2(70f, 24f), 17f);
             _bodyText.rectTransform.anchorMin = new Vector2(0.5f, 0f);
             _bodyText.rectTransform.anchorMax = new Vector2(0.5f, 0f);
             _bodyText.rectTransform.pivot = new Vector2(0.5f, 0.5f);
@@ -864,11 +864,11 @@ namespace VikingClimate.UI
             {
                 // Half-height grows from 0 at x = 0 to 4.5 at x = 7, so the triangle's point is at
                 // the left, facing the column. The 0.35 slack widens each column slightly.
-                float widthAtX = (x / (float)(width - 1)) * centerY;
+                float halfHeightAtX = (x / (float)(width - 1)) * centerY;
                 for (int y = 0; y < height; y++)
                 {
                     float distY = Mathf.Abs(y - centerY);
-                    if (distY <= widthAtX + 0.35f)
+                    if (distY <= halfHeightAtX + 0.35f)
                     {
                         pixels[y * width + x] = Color.white;
                     }
@@ -966,8 +966,8 @@ namespace VikingClimate.UI
                     // Thermometer taper
                     if (y >= 20 && y <= 23)
                     {
-                        int width = 23 - y;
-                        if (Mathf.Abs(x - 15.5f) <= width)
+                        int halfWidth = 23 - y;
+                        if (Mathf.Abs(x - 15.5f) <= halfWidth)
                         {
                             pixels[y * size + x] = Color.white;
                         }

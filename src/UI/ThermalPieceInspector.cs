@@ -697,7 +697,7 @@ namespace VikingClimate.UI
             float influx = targetNode.ActualConductiveInflux;
             float outflux = targetNode.ActualConductiveOutflux;
 
-            float neighborAvgTemp = 0f;
+            float neighborTempSum = 0f;
             int neighborCount = 0;
             // Edges whose target object is destroyed are skipped. With no live edges the count
             // stays 0, and the mean below falls back to the piece's own temperature.
@@ -707,7 +707,7 @@ namespace VikingClimate.UI
                 if (edge.Target.PieceRef == null || edge.Target.PieceRef.gameObject == null)
                     continue;
                 neighborCount++;
-                neighborAvgTemp += edge.Target.CurrentTemperature;
+                neighborTempSum += edge.Target.CurrentTemperature;
             }
 
             // Fallback to recompute exact local physics interaction if actual flux is zero (e.g. during render frames before update ticks step)
@@ -725,7 +725,7 @@ namespace VikingClimate.UI
                 }
             }
 
-            float neighborMean = neighborCount > 0 ? neighborAvgTemp / neighborCount : targetNode.CurrentTemperature;
+            float neighborMean = neighborCount > 0 ? neighborTempSum / neighborCount : targetNode.CurrentTemperature;
             float airLossActive = targetNode.EffectiveAirLossRate;
             // Positive when outdoors is warmer than the piece. For example, rate 0.2, outdoor -5
             // and piece 15 give 0.2 * (-20) = -4 W.
@@ -755,7 +755,7 @@ namespace VikingClimate.UI
             // Ensure shelter states are up-to-date for display
             ThermalGraphManager.UpdateNodeCoverAndRoof(targetNode);
             // Any unlisted material type is labelled "Wood".
-            string materialSpecialized = targetNode.MaterialType == "Stone" ? "Dense Heat Sink" :
+            string materialDescription = targetNode.MaterialType == "Stone" ? "Dense Heat Sink" :
                                          targetNode.MaterialType == "Metal" ? "Conductive Metal" :
                                          targetNode.MaterialType == "Crystal" ? "Fragile Crystal" :
                                          targetNode.MaterialType == "CoreWood" ? "Heavy Timber" : "Wood";
@@ -764,7 +764,7 @@ namespace VikingClimate.UI
             // Enclosed and below 35 is Exposed.
             int insPct = Mathf.RoundToInt(targetNode.InsulationFactor * 100f);
             string shelterState = targetNode.UnderRoof ? "Roofed" : "Open Sky";
-            string shelterColor = insPct >= 70 ? "<color=#81C784>Enclosed</color>" :
+            string enclosureLabel = insPct >= 70 ? "<color=#81C784>Enclosed</color>" :
                                   insPct >= 35 ? "<color=#FFB74D>Partial</color>" : "<color=#EF5350>Exposed</color>";
 
             // --- LAYOUT CONTAINER ---
@@ -778,17 +778,17 @@ namespace VikingClimate.UI
             DrawDarkPanel(new Rect(anchorX, anchorY, hudW, hudH), 1f);
             GUILayout.BeginArea(new Rect(anchorX + 14, anchorY + 12, hudW - 28, hudH - 24));
 
-            string fStr = $"+{radiant:F1}W";
+            string fireStr = $"+{radiant:F1}W";
             // Signs are written explicitly because F1 prints a minus but never a plus.
-            string nStr = netConductive >= 0 ? $"+{netConductive:F1}W" : $"-{Mathf.Abs(netConductive):F1}W";
-            string aStr = airLossEnergy >= 0 ? $"+{airLossEnergy:F1}W" : $"-{Mathf.Abs(airLossEnergy):F1}W";
-            string totStr = netEnergy >= 0 ? $"+{netEnergy:F1}W" : $"-{Mathf.Abs(netEnergy):F1}W";
+            string jointsStr = netConductive >= 0 ? $"+{netConductive:F1}W" : $"-{Mathf.Abs(netConductive):F1}W";
+            string airStr = airLossEnergy >= 0 ? $"+{airLossEnergy:F1}W" : $"-{Mathf.Abs(airLossEnergy):F1}W";
+            string netStr = netEnergy >= 0 ? $"+{netEnergy:F1}W" : $"-{Mathf.Abs(netEnergy):F1}W";
 
             GUILayout.Label($"<b><color=orange>[ THERMAL INSPECTION ]</color></b> <color=yellow><b>{localizedName}</b></color> ({targetNode.MaterialType}) <color=#B0BEC5>([{hotkeyName}]: Graph Mode)</color>", m_headerStyle);
             GUILayout.Label($"• Temperature: <color={colorHex}><b>{targetNode.CurrentTemperature:F1}°C</b></color> (Outdoor Weather: {outdoorWeather:F1}°C | {deltaSign}{deltaTemp:F1}°C)", m_bodyStyle);
-            GUILayout.Label($"• Material: Mass Capacity <b>{targetNode.HeatCapacity:F0}</b> ({materialSpecialized}) | Conduction <b>{targetNode.MaterialConductivity:F1}</b> | Air Coeff <b>{airLossActive:F3}</b> (Base {targetNode.AirLossRate:F2})", m_bodyStyle);
-            GUILayout.Label($"• Shelter/Insulation: <b>{insPct}%</b> ({shelterState} | {shelterColor} | Cover {targetNode.CoverPercentage * 100f:F0}%)", m_bodyStyle);
-            GUILayout.Label($"• Energy: Fire <b>{fStr}</b> | Joints <b>{nStr}</b> | Air <b>{aStr}</b> (Net <b>{totStr}</b>)", m_bodyStyle);
+            GUILayout.Label($"• Material: Mass Capacity <b>{targetNode.HeatCapacity:F0}</b> ({materialDescription}) | Conduction <b>{targetNode.MaterialConductivity:F1}</b> | Air Coeff <b>{airLossActive:F3}</b> (Base {targetNode.AirLossRate:F2})", m_bodyStyle);
+            GUILayout.Label($"• Shelter/Insulation: <b>{insPct}%</b> ({shelterState} | {enclosureLabel} | Cover {targetNode.CoverPercentage * 100f:F0}%)", m_bodyStyle);
+            GUILayout.Label($"• Energy: Fire <b>{fireStr}</b> | Joints <b>{jointsStr}</b> | Air <b>{airStr}</b> (Net <b>{netStr}</b>)", m_bodyStyle);
             GUILayout.Label($"• Dynamics: {trendStatus} | Neighbors: <b>{neighborCount} Connected Pieces</b> (Avg {neighborMean:F1}°C)", m_bodyStyle);
 
             GUILayout.EndArea();
@@ -824,7 +824,7 @@ namespace VikingClimate.UI
 
             string netFluxSign = profile.NetFlux >= 0f ? "+" : "";
             // The sign shown before ExpectedRateOfChange comes from NetFlux, not from the rate.
-            string absNetFluxSign = profile.NetFlux >= 0f ? "+" : "-";
+            string fluxSign = profile.NetFlux >= 0f ? "+" : "-";
             string fluxTrend;
             if (Mathf.Abs(profile.NetFlux) < 0.25f)
             {
@@ -832,11 +832,11 @@ namespace VikingClimate.UI
             }
             else if (profile.NetFlux > 0f)
             {
-                fluxTrend = $"<color=#FFB74D>Warming ({absNetFluxSign}{profile.ExpectedRateOfChange:F3}°C/s)</color>";
+                fluxTrend = $"<color=#FFB74D>Warming ({fluxSign}{profile.ExpectedRateOfChange:F3}°C/s)</color>";
             }
             else
             {
-                fluxTrend = $"<color=#90CAF9>Cooling ({absNetFluxSign}{profile.ExpectedRateOfChange:F3}°C/s)</color>";
+                fluxTrend = $"<color=#90CAF9>Cooling ({fluxSign}{profile.ExpectedRateOfChange:F3}°C/s)</color>";
             }
 
             // --- LAYOUT CONTAINER ---
@@ -878,7 +878,7 @@ namespace VikingClimate.UI
             string sourceName = m_activeHeatSource.DisplayName;
             bool isActive = m_activeHeatSource.IsActive;
             // An inactive source reports zero output and absorption, whatever Power holds.
-            float inputPower = isActive ? m_activeHeatSource.Power : 0f;
+            float outputPower = isActive ? m_activeHeatSource.Power : 0f;
             string statusColor = isActive ? "#81C784" : "#EF5350";
             string statusLabel = isActive ? m_activeHeatSource.ActiveStatusText : m_activeHeatSource.InactiveStatusText;
 
@@ -905,7 +905,7 @@ namespace VikingClimate.UI
             GUILayout.BeginArea(new Rect(anchorX + 14, anchorY + 12, hudW - 28, hudH - 24));
 
             GUILayout.Label($"<b><color=#FF7043>[ HEAT SOURCE INSPECTION ]</color></b> <color=yellow><b>{sourceName}</b></color>", m_headerStyle);
-            GUILayout.Label($"• State: <color={statusColor}><b>{statusLabel}</b></color> | Output: <color=#FFA726><b>{inputPower:F0}W</b></color>", m_bodyStyle);
+            GUILayout.Label($"• State: <color={statusColor}><b>{statusLabel}</b></color> | Output: <color=#FFA726><b>{outputPower:F0}W</b></color>", m_bodyStyle);
             GUILayout.Label($"• Absorption: <color=#FFD54F><b>{structureRate:F0}W Pieces</b></color> | <color=#90CAF9><b>{airRate:F0}W Air</b></color> | <color=#BCAAA4><b>{groundRate:F0}W Ground</b></color>", m_bodyStyle);
             GUILayout.Label($"• Display: " + lockLabel, m_bodyStyle);
 

@@ -132,10 +132,10 @@ public static class AmbientTemperatureCalculator
         breakdown.WindChillDelta = windChillDelta;
 
         // Subterranean base (at ground level—no fires or body loss counted)
-        float shelter = inDungeon ? GetGroundBiomeOffset(biomeBase) : 0f;
-        breakdown.SubterraneanOffset = shelter;
+        float groundOffset = inDungeon ? GetGroundBiomeOffset(biomeBase) : 0f;
+        breakdown.SubterraneanOffset = groundOffset;
 
-        float total = biomeBase + shelter + altitudeDelta + timeDelta + weatherDelta
+        float total = biomeBase + groundOffset + altitudeDelta + timeDelta + weatherDelta
                       + season;
 
         // Forced temperature debug override
@@ -148,7 +148,7 @@ public static class AmbientTemperatureCalculator
             timeDelta = 0f;
             weatherDelta = 0f;
             season = 0f;
-            shelter = 0f;
+            groundOffset = 0f;
             breakdown.BiomeBaseTemp = forced;
             breakdown.AltitudeDelta = 0f;
             breakdown.TimeOfDayDelta = 0f;
@@ -192,20 +192,20 @@ public static class AmbientTemperatureCalculator
         // Hybrid Outdoor Settlement Simulation
         if (!inDungeon && ModConfig.ThermalMassSimulationMode.Value == ThermalMassMode.StructuralGraph)
         {
-            float shelter = GetGroundBiomeOffset(biomeBase);
+            float groundOffset = GetGroundBiomeOffset(biomeBase);
             // Ground temperature keeps half the altitude and season terms. Time of day and weather
             // do not reach it.
-            float subTimeDelta = altitudeDelta * 0.5f;
+            float groundAltitudeDelta = altitudeDelta * 0.5f;
             float subSeasonDelta = season * 0.5f;
 
-            float gTemp = biomeBase + shelter + subTimeDelta + subSeasonDelta;
+            float groundTemp = biomeBase + groundOffset + groundAltitudeDelta + subSeasonDelta;
             if (ModConfig.DebugFreezeAmbientTemp != null && ModConfig.DebugFreezeAmbientTemp.Value)
             {
                 // Under the debug freeze the ground follows the forced total, so the graph sees
                 // one uniform temperature.
-                gTemp = total;
+                groundTemp = total;
             }
-            breakdown.GroundTemperature = gTemp;
+            breakdown.GroundTemperature = groundTemp;
 
             // 1. Incrementally relax dwellings
             ThermalGraphManager.Instance.Update(dt, player, total);
@@ -214,7 +214,7 @@ public static class AmbientTemperatureCalculator
             ThermalGraphTelemetry graphTelemetry;
             float directWarmth = 0f;
             float structureWarmth = 0f;
-            float ambientTemp = ThermalGraphManager.Instance.GetPlayerWarmth(player, pos, total, gTemp, dt, out directWarmth, out structureWarmth, out graphTelemetry);
+            float perceivedTemp = ThermalGraphManager.Instance.GetPlayerWarmth(player, pos, total, groundTemp, dt, out directWarmth, out structureWarmth, out graphTelemetry);
 
             // Show unified "Dwelling Heat" source if sheltered under roof or near graph fires
             bool showDwellingHeat = inShelter || ThermalGraphManager.Instance.IsPlayerSheltered;
@@ -223,14 +223,14 @@ public static class AmbientTemperatureCalculator
             {
                 // Stored as a difference so OutdoorAmbient + FireWarmthDelta still equals the
                 // returned perceived temperature.
-                float dwellingWarmth = ambientTemp - total;
+                float dwellingWarmth = perceivedTemp - total;
                 breakdown.IsDwellingHeatActive = graphTelemetry.IsActive;
                 breakdown.FireWarmthDelta = dwellingWarmth;
                 breakdown.FireSourceDescription = "Dwelling Thermal Mass";
-                breakdown.FireSources = FormatGraphFireSources(ambientTemp, directWarmth, structureWarmth, graphTelemetry);
+                breakdown.FireSources = FormatGraphFireSources(perceivedTemp, directWarmth, structureWarmth, graphTelemetry);
                 // Returning here skips CalculateFireWarmth, so in this path the graph's result is
                 // the only fire warmth. Nearby fires are not added a second time.
-                return ambientTemp; // Return perceived temperature immediately
+                return perceivedTemp; // Return perceived temperature immediately
             }
         }
 
@@ -443,9 +443,9 @@ public static class AmbientTemperatureCalculator
         // 1. Check player's equipped torch (extracted into separate dynamic fire source)
         bool holdingLitTorch = IsHoldingLitTorch(player);
         // The torch is added when outdoors, or in Fallback mode even when sheltered.
-        bool useExternalAggregator = !inShelter || ModConfig.ThermalMassSimulationMode.Value == ThermalMassMode.Fallback;
+        bool allowTorchWarmth = !inShelter || ModConfig.ThermalMassSimulationMode.Value == ThermalMassMode.Fallback;
         
-        if (holdingLitTorch && useExternalAggregator)
+        if (holdingLitTorch && allowTorchWarmth)
         {
             discoveredFires.Add(new DiscoveredFire
             {
@@ -488,10 +488,10 @@ public static class AmbientTemperatureCalculator
                 if (smelter != null)
                 {
                     // Skip windmill-driven smelters and smelters that are not running
-                    bool hasRuneframeMotor = smelter.m_windmill != null;
+                    bool hasWindmill = smelter.m_windmill != null;
                     // A smelter with a windmill reference never radiates here, whether or not it
                     // is running.
-                    if (hasRuneframeMotor || !ThermalMaterialDatabase.IsSmelterActive(smelter)) continue;
+                    if (hasWindmill || !ThermalMaterialDatabase.IsSmelterActive(smelter)) continue;
                 }
 
                 // Determine base warmth, thermal core threshold, and radiation threshold based on piece/area type (Unified Threshold Calibration)

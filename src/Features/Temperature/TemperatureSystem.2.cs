@@ -502,9 +502,9 @@ namespace VikingClimate.Features.Temperature
                     {
                         int totalComfort = dInfo.TotalComfort;
                         sb.AppendLine(string.Format("• <b>Dwelling Comfort</b>: <color=yellow>Level {0}</color>", totalComfort));
-                        float enclosureRatio = ThermalGraphManager.Instance.EnclosureRatio * 100f;
+                        float enclosurePercent = ThermalGraphManager.Instance.EnclosureRatio * 100f;
                         sb.AppendLine("    <color=#A0A0A0>├─ Base Comfort: +1</color>");
-                        sb.AppendLine(string.Format("    <color=#A0A0A0>├─ Enclosed Shelter: +1 ({0:F0}% Enclosure)</color>", enclosureRatio));
+                        sb.AppendLine(string.Format("    <color=#A0A0A0>├─ Enclosed Shelter: +1 ({0:F0}% Enclosure)</color>", enclosurePercent));
                         var items = dInfo.ContributingItems;
                         for (int k = 0; k < items.Count; k++)
                         {
@@ -523,11 +523,11 @@ namespace VikingClimate.Features.Temperature
                     }
                     else
                     {
-                        float enclosureRatio = ThermalGraphManager.Instance.EnclosureRatio * 100f;
+                        float enclosurePercent = ThermalGraphManager.Instance.EnclosureRatio * 100f;
                         // With no info or zero comfort it shows 2, the base plus enclosed values
                         // listed in the branch above.
                         int baseComfort = (dInfo != null && dInfo.TotalComfort > 0) ? dInfo.TotalComfort : 2;
-                        sb.AppendLine(string.Format("• <b>Dwelling Comfort</b>: <color=#A0A0A0>Level {0} (Sheltered, {1:F0}% Enclosure, No Comfort Pieces)</color>", baseComfort, enclosureRatio));
+                        sb.AppendLine(string.Format("• <b>Dwelling Comfort</b>: <color=#A0A0A0>Level {0} (Sheltered, {1:F0}% Enclosure, No Comfort Pieces)</color>", baseComfort, enclosurePercent));
                     }
                 }
             }

@@ -454,15 +454,15 @@ namespace VikingClimate.Features.Temperature
             sb.AppendLine("    <color=#A0A0A0>└─ Gear Insulation: " + gearIns + "</color>");
 
             // Gear Cold Insulation + Frost Mead badge
-            float insRating = GearInsulationRegistry.CalculatePlayerInsulation(player, out bool active);
+            float insRating = GearInsulationRegistry.CalculatePlayerInsulation(player, out bool hasFrostMead);
             // Insulation is recomputed at display time, so the badge reflects gear worn now rather
             // than at the last tick. The values are also written back into state.
             state.InsulationRating = insRating;
-            state.HasFrostMead = active;
+            state.HasFrostMead = hasFrostMead;
 
             float insPct = insRating * 100f;
             // The "+80%" label matches the fixed 0.80 boost added in the tick before the 0.95 cap.
-            string meadBadge = active ? " <color=#81D4FA>(+80% Frost Mead)</color>" : (insPct > 0.5f ? "" : " <i>(Unprotected)</i>");
+            string meadBadge = hasFrostMead ? " <color=#81D4FA>(+80% Frost Mead)</color>" : (insPct > 0.5f ? "" : " <i>(Unprotected)</i>");
             sb.AppendLine($"• <b>Gear Cold Insulation</b>: <color=yellow>{insPct:F0}%</color>{meadBadge}");
 
             // Ambient Temperature (Feels-Like)
@@ -538,9 +538,9 @@ namespace VikingClimate.Features.Temperature
                         int comfortReal = info.TotalComfort;
                         sb.AppendLine($"• <b>Dwelling Comfort</b>: <color=yellow>Level {comfortReal}</color>");
                         
-                        float enclosureRatio = ThermalGraphManager.Instance.EnclosureRatio * 100f;
+                        float enclosurePercent = ThermalGraphManager.Instance.EnclosureRatio * 100f;
                         sb.AppendLine($"    <color=#A0A0A0>├─ Base Comfort: +1</color>");
-                        sb.AppendLine($"    <color=#A0A0A0>├─ Enclosed Shelter: +1 ({enclosureRatio:F0}% Enclosure)</color>");
+                        sb.AppendLine($"    <color=#A0A0A0>├─ Enclosed Shelter: +1 ({enclosurePercent:F0}% Enclosure)</color>");
 
                         var items = info.ContributingItems;
                         for (int i = 0; i < items.Count; i++)
@@ -561,10 +561,10 @@ namespace VikingClimate.Features.Temperature
                     else
                     {
                         // Sheltered but no comfort items or placed piece gives comfort
-                        float enclosureRatio = ThermalGraphManager.Instance.EnclosureRatio * 100f;
+                        float enclosurePercent = ThermalGraphManager.Instance.EnclosureRatio * 100f;
                         // When no comfort total is available, Level 2 is displayed.
                         int fallbackComfort = (info != null && info.TotalComfort > 0) ? info.TotalComfort : 2;
-                        sb.AppendLine($"• <b>Dwelling Comfort</b>: <color=#A0A0A0>Level {fallbackComfort} (Sheltered, {enclosureRatio:F0}% Enclosure, No Comfort Pieces)</color>");
+                        sb.AppendLine($"• <b>Dwelling Comfort</b>: <color=#A0A0A0>Level {fallbackComfort} (Sheltered, {enclosurePercent:F0}% Enclosure, No Comfort Pieces)</color>");
                     }
                 }
             }

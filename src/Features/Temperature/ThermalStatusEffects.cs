@@ -391,8 +391,8 @@ namespace VikingClimate.Features.Temperature
         {
             // A loaded asset icon takes precedence. The generated circle is built only when the
             // loader returns null.
-            var mod = UI.ClimateAssetLoader.GetIcon(iconName);
-            if (mod != null) return mod;
+            var icon = UI.ClimateAssetLoader.GetIcon(iconName);
+            if (icon != null) return icon;
             return CreateThermalIcon(fallbackColor, fallbackLabel);
         }
 

@@ -33,8 +33,8 @@ namespace VikingClimate.Features.Temperature.Services
             // successive rays around the vertical axis so that no two line up.
             float goldenAngle = Mathf.PI * (3.0f - Mathf.Sqrt(5.0f));
             
-            float wSideAtm = 0.011057692f;
-            float wVertical = 0.035416666f;
+            float upperWeight = 0.011057692f;
+            float lowerWeight = 0.035416666f;
             
             // These are the 52 atmospheric rays, running from straight up (y = 1) to just below
             // the horizon (y = −0.15). Only these rays feed the enclosure ratio.
@@ -50,11 +50,11 @@ namespace VikingClimate.Features.Temperature.Services
                 float z = Mathf.Sin(angle) * r;
                 
                 Vector3 dir = new Vector3(x, y, z).normalized;
-                rays[i] = new ThermalSampleRay(dir, wSideAtm, true);
+                rays[i] = new ThermalSampleRay(dir, upperWeight, true);
             }
             
             // Slot 52 points straight down. It carries the vertical weight and is not atmospheric.
-            rays[52] = new ThermalSampleRay(new Vector3(0, -1, 0), wVertical, false);
+            rays[52] = new ThermalSampleRay(new Vector3(0, -1, 0), lowerWeight, false);
             
             for (int j = 0; j < 11; j++)
             {
@@ -70,7 +70,7 @@ namespace VikingClimate.Features.Temperature.Services
                 float z = Mathf.Sin(angle) * r;
                 
                 Vector3 dir = new Vector3(x, y, z).normalized;
-                rays[53 + j] = new ThermalSampleRay(dir, wVertical, false);
+                rays[53 + j] = new ThermalSampleRay(dir, lowerWeight, false);
             }
             
             return rays;
@@ -431,7 +431,7 @@ namespace VikingClimate.Features.Temperature.Services
                 {
                     // As a last test, any connected piece collider within 2.5 m makes the item
                     // count.
-                    for (int j = Physics.OverlapSphereNonAlloc(pPos, 2.5f, s_tempNeighbors, pieceLayerMask), k = 0; k < j; k++)
+                    for (int hitCount = Physics.OverlapSphereNonAlloc(pPos, 2.5f, s_tempNeighbors, pieceLayerMask), k = 0; k < hitCount; k++)
                     {
                         Collider cNeighbor = s_tempNeighbors[k];
                         Piece nPiece = cNeighbor.GetComponentInParent<Piece>();
@@ -679,11 +679,11 @@ namespace VikingClimate.Features.Temperature.Services
                 return x.m_comfortGroup.CompareTo(y.m_comfortGroup);
             }
 
-            float qx = x.GetComfort();
-            float qy = y.GetComfort();
-            if (qx != qy)
+            float comfortX = x.GetComfort();
+            float comfortY = y.GetComfort();
+            if (comfortX != comfortY)
             {
-                return qy.CompareTo(qx);
+                return comfortY.CompareTo(comfortX);
             }
 
             // The name tie-break keeps same-named pieces next to each other for the duplicate

@@ -28,7 +28,7 @@ namespace VikingClimate.Features.Temperature.Services
             var heatSourceRays = new Vector3[count];
             // This is the golden angle, about 2.39996 rad (about 137.5 degrees), which spreads
             // successive points around the axis.
-            float gr = Mathf.PI * (3f - Mathf.Sqrt(5f));
+            float goldenAngle = Mathf.PI * (3f - Mathf.Sqrt(5f));
             
             for (int i = 0; i < count; i++)
             {
@@ -38,11 +38,11 @@ namespace VikingClimate.Features.Temperature.Services
                 float yRaw = Mathf.Lerp(1f, -0.4f, Mathf.Pow(v, 0.9f));
                 // The clamp keeps a float rounding result just below zero away from Sqrt when y is
                 // near ±1.
-                float rad = Mathf.Sqrt(Mathf.Max(0f, 1f - yRaw * yRaw));
-                float th = gr * i;
+                float radius = Mathf.Sqrt(Mathf.Max(0f, 1f - yRaw * yRaw));
+                float theta = goldenAngle * i;
                 
-                float xRaw = Mathf.Cos(th) * rad;
-                float zRaw = Mathf.Sin(th) * rad;
+                float xRaw = Mathf.Cos(theta) * radius;
+                float zRaw = Mathf.Sin(theta) * radius;
                 heatSourceRays[i] = new Vector3(xRaw, yRaw, zRaw).normalized;
             }
             return heatSourceRays;
@@ -168,12 +168,12 @@ namespace VikingClimate.Features.Temperature.Services
             bool anyActive = false;
             for (int s = 0; s < trackedHeatSources.Count; s++)
             {
-                ActiveHeatSource fp = trackedHeatSources[s];
+                ActiveHeatSource source = trackedHeatSources[s];
                 // Sources that went out or whose object was destroyed add no heat.
-                if (!fp.IsActive || fp.GameObject == null) continue;
+                if (!source.IsActive || source.GameObject == null) continue;
 
                 anyActive = true;
-                CastHeatSourceRays(fp, nodes, raycastLayerMask, terrainLayer);
+                CastHeatSourceRays(source, nodes, raycastLayerMask, terrainLayer);
             }
 
             if (anyActive)
