@@ -46,8 +46,7 @@ public class ScreenFrostOverlay : MonoBehaviour
 
         // The overlay uses the HUD root's layer to match the rest of the HUD, falling back to the
         // UI layer.
-        int sortingLayer = hud.m_rootObject != null ? hud.m_rootObject.layer : LayerMask.NameToLayer("UI");
-        go.layer = sortingLayer;
+        go.layer = hud.m_rootObject != null ? hud.m_rootObject.layer : LayerMask.NameToLayer("UI");
 
         _instance = go.AddComponent<ScreenFrostOverlay>();
         _instance.Init();

@@ -47,8 +47,7 @@ public class ScreenHeatOverlay : MonoBehaviour
         GameObject go = new GameObject("VikingClimate_ScreenHeatOverlay", typeof(RectTransform));
         go.transform.SetParent(target, false);
 
-        int sortingLayer = hud.m_rootObject != null ? hud.m_rootObject.layer : LayerMask.NameToLayer("UI");
-        go.layer = sortingLayer;
+        go.layer = hud.m_rootObject != null ? hud.m_rootObject.layer : LayerMask.NameToLayer("UI");
 
         _instance = go.AddComponent<ScreenHeatOverlay>();
         _instance.Init();

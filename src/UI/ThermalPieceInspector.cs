@@ -203,8 +203,7 @@ namespace VikingClimate.UI
                         }
 
                         // Recomputed on every hovered frame while graph mode is on.
-                        DwellingThermalProfile profile = ThermalGraphManager.Instance.GetDwellingProfile(hoveredPiece, outdoorWeather);
-                        m_activeDwellingProfile = profile;
+                        m_activeDwellingProfile = ThermalGraphManager.Instance.GetDwellingProfile(hoveredPiece, outdoorWeather);
                     }
                     else
                     {

@@ -128,8 +128,7 @@ public static class AmbientTemperatureCalculator
         float windIntensity = inDungeon ? 0f : EnvMan.instance.GetWindIntensity();
         // Stored for display only, scaled ×50 into km/h.
         breakdown.RawWindSpeedKmh = windIntensity * 50f;
-        float windChillDelta = 0.0f; // Wind chill is not added to the ambient total
-        breakdown.WindChillDelta = windChillDelta;
+        breakdown.WindChillDelta = 0.0f; // Wind chill is not added to the ambient total
 
         // Subterranean base (at ground level—no fires or body loss counted)
         float groundOffset = inDungeon ? GetGroundBiomeOffset(biomeBase) : 0f;

@@ -535,8 +535,7 @@ namespace VikingClimate.Features.Temperature
 
                     if (info != null && info.InShelter)
                     {
-                        int comfortReal = info.TotalComfort;
-                        sb.AppendLine($"• <b>Dwelling Comfort</b>: <color=yellow>Level {comfortReal}</color>");
+                        sb.AppendLine($"• <b>Dwelling Comfort</b>: <color=yellow>Level {info.TotalComfort}</color>");
                         
                         float enclosurePercent = ThermalGraphManager.Instance.EnclosureRatio * 100f;
                         sb.AppendLine($"    <color=#A0A0A0>├─ Base Comfort: +1</color>");

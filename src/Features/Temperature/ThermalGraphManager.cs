@@ -108,14 +108,7 @@ namespace VikingClimate.Features.Temperature
         /// <summary>Attempts to look up a structure node by its Unity instance ID.</summary>
         public bool TryGetNode(int instanceId, out PieceThermalNode node)
         {
-            PieceThermalNode res;
-            if (m_nodes.TryGetValue(instanceId, out res))
-            {
-                node = res;
-                return true;
-            }
-            node = null;
-            return false;
+            return m_nodes.TryGetValue(instanceId, out node);
         }
 
         // ─── Constructor ─────────────────────────────────────────────────────────

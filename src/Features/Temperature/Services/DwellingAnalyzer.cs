@@ -40,7 +40,7 @@ namespace VikingClimate.Features.Temperature.Services
             // the horizon (y = −0.15). Only these rays feed the enclosure ratio.
             for (int i = 0; i < 52; i++)
             {
-                float t = (float)i / 51f;
+                float t = i / 51f;
                 
                 float y = Mathf.Lerp(1.0f, -0.15f, t);
                 float r = Mathf.Sqrt(Mathf.Max(0.0f, 1.0f - y * y));
@@ -58,7 +58,7 @@ namespace VikingClimate.Features.Temperature.Services
             
             for (int j = 0; j < 11; j++)
             {
-                float t = (float)j / 10f;
+                float t = j / 10f;
                 
                 float y = Mathf.Lerp(-0.25f, -0.85f, t);
                 float r = Mathf.Sqrt(Mathf.Max(0.0f, 1.0f - y * y));
@@ -163,8 +163,7 @@ namespace VikingClimate.Features.Temperature.Services
                             piecesHit++;
                             totalPieceTemp += thermalNode.CurrentTemperature;
                             
-                            float sampleTemp = thermalNode.CurrentTemperature;
-                            totalInternalWeightedTemp += sampleTemp * sampleRay.Weight;
+                            totalInternalWeightedTemp += thermalNode.CurrentTemperature * sampleRay.Weight;
                             continue;
                         }
                         else if (hit.collider.GetComponentInParent<WearNTear>() != null && !piece.m_waterPiece)
@@ -172,28 +171,16 @@ namespace VikingClimate.Features.Temperature.Services
                             piecesHit++;
                             totalPieceTemp += outdoorAmbient;
                             
-                            float sampleTemp = outdoorAmbient;
-                            totalInternalWeightedTemp += sampleTemp * sampleRay.Weight;
+                            totalInternalWeightedTemp += outdoorAmbient * sampleRay.Weight;
                             continue;
                         }
                     }
                     
                     // Every other hit, terrain or not, samples the ground temperature. This
                     // includes water pieces.
-                    if (hit.collider.gameObject.layer == terrainLayer || hit.collider.GetComponentInParent<Heightmap>() != null)
-                    {
-                        groundHit++;
-                        float sampleTemp = groundTemp;
-                        totalInternalWeightedTemp += sampleTemp * sampleRay.Weight;
-                        continue;
-                    }
-                    else
-                    {
-                        groundHit++;
-                        float sampleTemp = groundTemp;
-                        totalInternalWeightedTemp += sampleTemp * sampleRay.Weight;
-                        continue;
-                    }
+                    groundHit++;
+                    totalInternalWeightedTemp += groundTemp * sampleRay.Weight;
+                    continue;
                 }
                 else
                 {
@@ -211,7 +198,7 @@ namespace VikingClimate.Features.Temperature.Services
             
             // The ray weights sum to 1, so this sum is already the weighted mean temperature and
             // needs no division.
-            float continuousCaveAmbient = totalInternalWeightedTemp;
+            float weightedMeanTemp = totalInternalWeightedTemp;
             
             // This is the share of upper rays that hit something within 25 m. For example, 47 of
             // 52 hitting gives 1 − 5/52 ≈ 0.904.
@@ -229,7 +216,7 @@ namespace VikingClimate.Features.Temperature.Services
 
             // Structural warmth is only counted when sheltered and is floored at zero, so a cold
             // structure never lowers the result.
-            float structuralWarmth = outIsSheltered ? Mathf.Max(0.0f, continuousCaveAmbient - outdoorAmbient) : 0.0f;
+            float structuralWarmth = outIsSheltered ? Mathf.Max(0.0f, weightedMeanTemp - outdoorAmbient) : 0.0f;
             float maxComfortFlame = ModConfig.DirectFlameWarmthMax != null
                 ? ModConfig.DirectFlameWarmthMax.Value
                 : 18.0f;
