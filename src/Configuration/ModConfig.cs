@@ -681,11 +681,11 @@ public static class ModConfig
 
         // Offsets are measured from the top-right corner, so the default -265 / -30 sits 265 px
         // left of the right edge and 30 px below the top. Both axes accept -3000 to 3000.
-        ThermometerPositionX = Bind(config, "12 - UI & Thermometer HUD", "ThermometerPositionX", -265f,
+        ThermometerPositionX = Bind(config, "12 - UI & Thermometer HUD", "ThermometerPositionX", UI.HUDThermometer.VanillaDefaultPosX,
             "Manual horizontal pixel position (X) of the thermometer. Anchored to top-right corner (negative values move leftwards from the right screen edge). Only active when UseCustomPosition is true.", 39,
             new AcceptableValueRange<float>(-3000f, 3000f), false, legacySection: "11 - UI & Thermometer HUD", legacyKey: "ThermometerPositionX", legacySection2: "9 - UI & Thermometer HUD", legacyKey2: "ThermometerPositionX");
 
-        ThermometerPositionY = Bind(config, "12 - UI & Thermometer HUD", "ThermometerPositionY", -30f,
+        ThermometerPositionY = Bind(config, "12 - UI & Thermometer HUD", "ThermometerPositionY", UI.HUDThermometer.VanillaDefaultPosY,
             "Manual vertical pixel position (Y) of the thermometer. Anchored to top-right corner (negative values move downwards from the top screen edge). Only active when UseCustomPosition is true.", 38,
             new AcceptableValueRange<float>(-3000f, 3000f), false, legacySection: "11 - UI & Thermometer HUD", legacyKey: "ThermometerPositionY", legacySection2: "9 - UI & Thermometer HUD", legacyKey2: "ThermometerPositionY");
 

@@ -65,14 +65,14 @@ namespace VikingClimate.Core
                 return;
 
             // This in-memory flag is lost on reload. The custom-data key below is what survives a
-            // save and load, and its literal must stay equal to SurvivalState.KeyDeathReset.
+            // save and load.
             PendingDeathRespawn = true;
 
             // Persist the flag as a backup so the reset still fires if the player
             // loads the save between death and actual respawn (e.g. saved-and-quit
             // through the death screen). Cleared in OnPlayerSpawn once consumed.
             if (player.m_customData != null)
-                player.m_customData["VikingClimate_DeathReset"] = "1";
+                player.m_customData[SurvivalState.KeyDeathReset] = "1";
 
             VikingClimatePlugin.Log.LogInfo($"Player '{player.GetPlayerName()}' died. Flagged for temperature reset on respawn.");
         }
@@ -157,7 +157,7 @@ namespace VikingClimate.Core
             // the exact value "1" counts as a death.
             if (!wasDeathRespawn &&
                 player.m_customData != null &&
-                player.m_customData.TryGetValue("VikingClimate_DeathReset", out var deathFlag) &&
+                player.m_customData.TryGetValue(SurvivalState.KeyDeathReset, out var deathFlag) &&
                 deathFlag == "1")
             {
                 wasDeathRespawn = true;
@@ -169,7 +169,7 @@ namespace VikingClimate.Core
                 // warmth instead of resetting again.
                 PendingDeathRespawn = false;
                 if (player.m_customData != null)
-                    player.m_customData.Remove("VikingClimate_DeathReset");
+                    player.m_customData.Remove(SurvivalState.KeyDeathReset);
 
                 ResetTemperatureOnRespawn(player);
             }

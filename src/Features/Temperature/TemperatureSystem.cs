@@ -210,19 +210,19 @@ namespace VikingClimate.Features.Temperature
             // Cold Progression: Chilly (< 18), Bitter Cold (< 8), Numbing Frost (< 0), Hypothermia (< -12)
             if (warmth < comfortMin)
             {
-                if (warmth < -12.0f) return "SE_Hypothermia";
-                if (warmth < 0.0f) return "SE_NumbingFrost";
-                if (warmth < 8.0f) return "SE_BitterCold";
-                return "SE_Chilly"; // Between 8 and comfortMin (can be 18 or custom min)
+                if (warmth < -12.0f) return ThermalStatusEffects.HypothermiaId;
+                if (warmth < 0.0f) return ThermalStatusEffects.NumbingFrostId;
+                if (warmth < 8.0f) return ThermalStatusEffects.BitterColdId;
+                return ThermalStatusEffects.ChillyId; // Between 8 and comfortMin (can be 18 or custom min)
             }
 
             // Heat Progression: Warm (> 32), Heat Exhaustion (> 35), Severe Hyperthermia (> 45), Catastrophic Scorching (> 55)
             if (warmth > comfortMax)
             {
-                if (warmth > 55.0f) return "SE_CatastrophicScorching";
-                if (warmth > 45.0f) return "SE_SevereHyperthermia";
-                if (warmth > 35.0f) return "SE_HeatExhaustion";
-                return "SE_Warm"; // Between comfortMax and 35 (can be 32 or custom max)
+                if (warmth > 55.0f) return ThermalStatusEffects.CatastrophicScorchingId;
+                if (warmth > 45.0f) return ThermalStatusEffects.SevereHyperthermiaId;
+                if (warmth > 35.0f) return ThermalStatusEffects.HeatExhaustionId;
+                return ThermalStatusEffects.WarmId; // Between comfortMax and 35 (can be 32 or custom max)
             }
 
             // Neutral range
@@ -237,7 +237,7 @@ namespace VikingClimate.Features.Temperature
             string newTier = EvaluateThermalStatusTier(warmth);
 
             // Damage ticks for Hypothermia and Catastrophic Scorching status effects
-            if (newTier == "SE_Hypothermia")
+            if (newTier == ThermalStatusEffects.HypothermiaId)
             {
                 // No damage tick starts once health is 1 or below, or while the configured rate is
                 // 0, and a tick takes health down to 1 at most.
@@ -261,7 +261,7 @@ namespace VikingClimate.Features.Temperature
                     }
                 }
             }
-            else if (newTier == "SE_CatastrophicScorching")
+            else if (newTier == ThermalStatusEffects.CatastrophicScorchingId)
             {
                 if (ModConfig.HyperthermiaDamageRate.Value > 0f && player.GetHealth() > 1f)
                 {
