@@ -256,12 +256,8 @@ namespace VikingClimate.UI
                 {
                     ClearHighlights();
                 }
-                // Clear selection state completely
-                m_activeHovered = null;
+                // The rest of the selection state was cleared above.
                 m_activeDwellingProfile = null;
-                m_activeNeighbors.Clear();
-                m_activeHeatSource = null;
-                m_activeFireImpacted.Clear();
             }
         }
 

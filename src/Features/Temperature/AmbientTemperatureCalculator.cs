@@ -142,12 +142,6 @@ public static class AmbientTemperatureCalculator
         {
             float forced = ModConfig.DebugForcedAmbientTemp != null ? ModConfig.DebugForcedAmbientTemp.Value : 15f;
             total = forced;
-            biomeBase = forced;
-            altitudeDelta = 0f;
-            timeDelta = 0f;
-            weatherDelta = 0f;
-            season = 0f;
-            groundOffset = 0f;
             breakdown.BiomeBaseTemp = forced;
             breakdown.AltitudeDelta = 0f;
             breakdown.TimeOfDayDelta = 0f;

@@ -56,7 +56,6 @@ namespace VikingClimate.Features.Temperature
             // 2. Sleeping Nullification & Instant Wake-Up Comfort Equalization
             if (player.IsSleeping())
             {
-                state.AmbientTemperature = ambient;
                 // While sleeping, the body is set straight to ambient with zero velocity, so on
                 // waking the next tick starts from equilibrium and the tier matches the ambient
                 // value.
