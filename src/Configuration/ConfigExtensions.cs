@@ -14,7 +14,7 @@ namespace VikingClimate.Configuration
         /// </summary>
         /// <typeparam name="T">The type of the configuration value.</typeparam>
         /// <param name="config">The configuration file instance.</param>
-        /// <param name="section">The configuration section (e.g., "General", "PiecePower").</param>
+        /// <param name="section">The configuration section (e.g., "01 - General").</param>
         /// <param name="key">The unique configuration key.</param>
         /// <param name="defaultValue">The default fallback value.</param>
         /// <param name="description">A short description of what this option does.</param>

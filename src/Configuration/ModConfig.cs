@@ -177,7 +177,7 @@ public static class ModConfig
     public static ConfigEntry<float> DebugForcedStructureTemp { get; private set; } = null!;
     public static ConfigEntry<bool> DebugInstantConduction { get; private set; } = null!;
 
-    // Inspection & Debugging (additions)
+    // Inspection & Debugging (hover inspector)
     public static ConfigEntry<bool> ShowPieceHoverDebug { get; private set; } = null!;
     public static ConfigEntry<bool> HighlightConnectedPieces { get; private set; } = null!;
     public static ConfigEntry<bool> InspectAggregatedGraph { get; private set; } = null!;

@@ -19,9 +19,10 @@ namespace VikingClimate.Core
         public float WindChillDelta;
         public float OutdoorAmbient;
         /// <summary>
-        /// Taken from ThermalGraphManager rather than from the outdoor ambient chain.
+        /// Biome base plus the ground offset, with half the altitude and season terms; set in
+        /// StructuralGraph mode above ground.
         /// </summary>
-        public float GroundTemperature; // Compacted terrain levels from ThermalGraphManager
+        public float GroundTemperature;
         public float FireWarmthDelta;
         public string FireSourceDescription; // Detailed description of primary or combined fires
         /// <summary>

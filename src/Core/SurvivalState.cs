@@ -83,17 +83,17 @@ namespace VikingClimate.Core
         public float ConductionRate { get; set; } = 0f;
 
         /// <summary>
-        /// Multiplier applied to heat gains when the player is wet.
+        /// Multiplier on the conduction rate while the player is wet or swimming.
         /// </summary>
         public float WetMultiplier { get; set; } = 1f;
 
         /// <summary>
-        /// Multiplier applied to heat gains from wind exposure.
+        /// Multiplier on the conduction rate from wind exposure.
         /// </summary>
         public float WindMultiplier { get; set; } = 1f;
 
         /// <summary>
-        /// Multiplier applied to heat gains from insulation.
+        /// Multiplier on the conduction rate from insulation (only while cooling).
         /// </summary>
         public float InsulationMultiplier { get; set; } = 1f;
 

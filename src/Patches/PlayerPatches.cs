@@ -201,8 +201,8 @@ namespace VikingClimate.Patches
         public static class Player_UpdateEnvStatusEffects_Patch
         {
             /// <summary>
-            /// Static, so one countdown is shared by every call. Any frame that fails the checks
-            /// resets it to zero.
+            /// Static, so one timer is shared by every call. It counts up while the checks hold;
+            /// most frames that fail them reset it to zero.
             /// </summary>
             private static float s_comfortZoneTimer = 0f;
 

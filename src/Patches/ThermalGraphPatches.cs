@@ -12,7 +12,7 @@ namespace VikingClimate.Patches
     [HarmonyPatch]
     public static class ThermalGraphPatches
     {
-        // Wake the thermal graph on discrete structural changes such as a door swing or a new wall.
+        // Wake the thermal graph on discrete structural changes such as a door swing.
         private const int StructuralWakeTicks = 15;
         /// <summary>
         /// Building gets a longer wake than a door swing. Fires and destroyed pieces without a
@@ -31,8 +31,8 @@ namespace VikingClimate.Patches
         }
 
         /// <summary>
-        /// New construction registers the piece and invalidates the comfort cache via
-        /// <see cref="ThermalGraphManager.RegisterPiece"/>.
+        /// New construction registers the piece via <see cref="ThermalGraphManager.RegisterPiece"/>
+        /// and invalidates the comfort cache.
         /// </summary>
         [HarmonyPatch(typeof(Piece), nameof(Piece.OnPlaced))]
         [HarmonyPostfix]

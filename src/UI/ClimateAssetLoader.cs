@@ -58,7 +58,7 @@ namespace VikingClimate.UI
                 return cached;
             }
 
-            // A sprite rebuilt after its sprite was destroyed reuses the cached texture, if that
+            // A sprite rebuilt after the old one was destroyed reuses the cached texture, if that
             // texture still exists.
             var tex = LoadTexture(relativePath);
             if (tex == null) return null;

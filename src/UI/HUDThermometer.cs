@@ -186,7 +186,7 @@ namespace VikingClimate.UI
                 }
             }
             // Sorts above every canvas under the HUD, including inactive ones, with a floor of 50.
-            // A highest order of 30 gives 40; a highest order of 40 or less gives 50.
+            // A highest order of 60 gives 70; a highest order of 40 or less gives 50.
             thermCanvas.sortingOrder = Mathf.Max(maxOrder + 10, 50);
             // TextMeshPro text under its own canvas needs these extra vertex channels; otherwise
             // the nested canvas drops data the TMP shaders read.
@@ -236,7 +236,7 @@ namespace VikingClimate.UI
             Sprite needleSprite = ClimateAssetLoader.GetUISprite("thermometer_needle");
             Sprite plaqueSprite = ClimateAssetLoader.GetUISprite("thermometer_plaque");
 
-            // --- 0. Root View Setup (Top-Right anchor/pivot) ---
+            // --- Root View Setup (Top-Right anchor/pivot) ---
             _rootRect.localRotation = Quaternion.identity;
             // A top-right anchor and pivot make anchoredPosition an offset from the parent's
             // top-right corner, so the negative defaults move it left and down.
@@ -253,7 +253,7 @@ namespace VikingClimate.UI
             // Subscribe to dynamic config changes
             SubscribeConfigEvents();
 
-            // --- 1. Thermal Icon ---
+            // --- Thermal Icon ---
             GameObject iconGo = new GameObject("ThermalIcon", typeof(RectTransform));
             // Children draw in creation order, so this sequence is the layering: icon, plate,
             // cavity with ticks and band, bulb, fill, glass, plaque, marker, and the number on
@@ -278,7 +278,7 @@ namespace VikingClimate.UI
             _iconImage.color = new Color(0.51f, 0.78f, 0.52f);
             _iconImage.raycastTarget = false;
 
-            // --- 3. Backing Plate (Handles vanilla frame) ---
+            // --- Backing Plate (Handles vanilla frame) ---
             bool hasCustomBack = backSprite != null;
             GameObject backGo = new GameObject("BackingPlate", typeof(RectTransform));
             backGo.transform.SetParent(this.transform, false);
@@ -303,7 +303,7 @@ namespace VikingClimate.UI
             // custom backing, _proceduralBulbImage stays null, and LateUpdate checks for that.
             if (!hasCustomBack)
             {
-                // --- 2. Thermometer Cavity Background (Darker background behind inner glass fluid) ---
+                // --- Thermometer Cavity Background (Darker background behind inner glass fluid) ---
                 GameObject cavityGo = new GameObject("Cavity", typeof(RectTransform));
                 cavityGo.transform.SetParent(this.transform, false);
                 RectTransform cavityRect = cavityGo.GetComponent<RectTransform>();
@@ -321,7 +321,7 @@ namespace VikingClimate.UI
                 cavityImg.color = new Color(0.06f, 0.05f, 0.05f, 0.98f);
                 cavityImg.raycastTarget = false;
 
-                // --- 9. Procedural Bulb Base (Fallback if backing sprite missing) ---
+                // --- Procedural Bulb Base (Fallback if backing sprite missing) ---
                 GameObject proceduralBulbBaseGo = new GameObject("ProceduralBulbBase", typeof(RectTransform));
                 proceduralBulbBaseGo.transform.SetParent(this.transform, false);
                 RectTransform proceduralBulbBaseRect = proceduralBulbBaseGo.GetComponent<RectTransform>();
@@ -341,7 +341,7 @@ namespace VikingClimate.UI
                 proceduralBulbBaseImg.color = new Color(0.2f, 0.22f, 0.25f, 0.9f);
                 proceduralBulbBaseImg.raycastTarget = false;
 
-                // --- 10. Procedural Bulb Fill (Fallback if backing sprite missing) ---
+                // --- Procedural Bulb Fill (Fallback if backing sprite missing) ---
                 GameObject proceduralBulbFillGo = new GameObject("ProceduralBulbFill", typeof(RectTransform));
                 proceduralBulbFillGo.transform.SetParent(this.transform, false);
                 RectTransform proceduralBulbFillRect = proceduralBulbFillGo.GetComponent<RectTransform>();
@@ -359,7 +359,7 @@ namespace VikingClimate.UI
                 _proceduralBulbImage.color = new Color(0.51f, 0.78f, 0.52f);
                 _proceduralBulbImage.raycastTarget = false;
 
-                // --- 11. Tick Marks & Indicators ---
+                // --- Tick Marks & Indicators ---
                 float tickMinY = 28f;
                 float tickRange = 104f;
 
@@ -388,7 +388,7 @@ namespace VikingClimate.UI
                     CreateTickMark(cavityGo, $"Tick_{t}", whiteSprite, yPos - CavityInset, width, tickColor);
                 }
 
-                // --- 12. Comfort Band ---
+                // --- Comfort Band ---
                 float comfortBandMinNormalized = (18f - MinTempScale) / TempRange;
                 float comfortBandMaxNormalized = (26f - MinTempScale) / TempRange;
                 float comfortBandY = tickMinY + comfortBandMinNormalized * tickRange;
@@ -398,7 +398,7 @@ namespace VikingClimate.UI
                 CreateReferenceBand(cavityGo, "ComfortBand", whiteSprite, comfortBandY - CavityInset, comfortBandH, CavityWidth, new Color(0.51f, 0.78f, 0.52f, 0.15f));
             }
 
-            // --- 4. Body Mercury Fill ---
+            // --- Body Mercury Fill ---
 
             GameObject fillGo = new GameObject("BodyFill", typeof(RectTransform));
             fillGo.transform.SetParent(this.transform, false);
@@ -429,7 +429,7 @@ namespace VikingClimate.UI
             _bodyFillImage.color = new Color(0.51f, 0.78f, 0.52f);
             _bodyFillImage.raycastTarget = false;
 
-            // --- 5. Glass Tube Overlay Sheath ---
+            // --- Glass Tube Overlay Sheath ---
             GameObject glassGo = new GameObject("GlassCapillary", typeof(RectTransform));
             glassGo.transform.SetParent(this.transform, false);
             RectTransform glassRect = glassGo.GetComponent<RectTransform>();
@@ -448,7 +448,7 @@ namespace VikingClimate.UI
             glassImg.color = (glassSprite != null) ? Color.white : new Color(0.6f, 0.8f, 1f, 0.18f);
             glassImg.raycastTarget = false;
 
-            // --- 6. Plaque Ruler Overlay ---
+            // --- Plaque Ruler Overlay ---
             if (plaqueSprite != null)
             {
                 GameObject plaqueGo = new GameObject("PlaqueOverlay", typeof(RectTransform));
@@ -469,7 +469,7 @@ namespace VikingClimate.UI
                 plaqueImg.raycastTarget = false;
             }
 
-            // --- 7. Ambient Marker Anchor ---
+            // --- Ambient Marker Anchor ---
             GameObject markerGo = new GameObject("AmbientIndicator", typeof(RectTransform));
             markerGo.transform.SetParent(this.transform, false);
             _ambientMarkerRect = markerGo.GetComponent<RectTransform>();
@@ -535,7 +535,7 @@ namespace VikingClimate.UI
             // Placeholder text, replaced on the first visible frame.
             _ambientBadgeText.text = "17°";
 
-            // --- 8. Numeric Body Temperature Display at bottom center of bulb cavity ---
+            // --- Numeric Body Temperature Display at bottom center of bulb cavity ---
             _bodyText = CreateTextElement(gameObject, "BodyText", fontAsset, hudTextSource, new Vector2(18f, 9f), new Vector2(70f, 24f), 17f);
             _bodyText.rectTransform.anchorMin = new Vector2(0.5f, 0f);
             _bodyText.rectTransform.anchorMax = new Vector2(0.5f, 0f);

@@ -114,7 +114,6 @@ public class PieceInsulationVisualizer : MonoBehaviour
         // rebuild point.
         float distMoved = Vector3.Distance(currentPos, m_lastPlayerPos);
 
-        // Update periodically or when player has walked 2 meters (to catch new immediate additions/overlays)
         if (m_updateTimer >= UpdateInterval || distMoved > 2.0f)
         {
             m_updateTimer = 0f;

@@ -130,7 +130,7 @@ public class ScreenFrostOverlay : MonoBehaviour
             }
         }
 
-        // Smooth interpolation springing (mimics smooth lung fill / slow loss)
+        // Smooth interpolation springing
         _currentAlpha = Mathf.MoveTowards(_currentAlpha, targetAlpha, Time.deltaTime * 0.35f);
 
         // Alpha moves at most 0.35 per second, so 0 to 0.7 takes about 2 s. Below 0.003 the Image

@@ -104,14 +104,14 @@ public class ScreenHeatOverlay : MonoBehaviour
             // Map up to warm temp limit
             float maxTemp = 55f;
             // Example: start 40 gives t = (warmth - 40) / 15. At warmth 47.5, t is 0.5, alpha is
-            // halfway between 0.015 and maxAlpha, and distortion is 0.175. Max(0.1, …) keeps the
-            // divisor positive for a start of 55 or above.
+            // halfway between 0.015 and maxAlpha, and distortion is 0.175, before the flicker
+            // below. Max(0.1, …) keeps the divisor positive for a start of 55 or above.
             float t = Mathf.Clamp01((warmth - startTemp) / Mathf.Max(0.1f, maxTemp - startTemp));
             
             // Gentle ambient non-obstructive warmth tint
             targetAlpha = Mathf.Lerp(0.015f, maxAlpha, t);
 
-            // Camera distortion shimmer scaled relative to max setting
+            // Camera distortion shimmer, from 0.05 to 0.30 across the range
             targetCameraDistort = Mathf.Lerp(0.05f, 0.30f, t);
 
             // Flicker when extreme overheating

@@ -99,7 +99,7 @@ public static class AmbientTemperatureCalculator
         float altitudeDelta = 0f;
         if (altitude > 30f)
             altitudeDelta = -Mathf.Max(0f, (altitude - 30f) / 35f);
-        // For example, the same 100 m gives −1 °C underground.
+        // For example, 100 m gives −2 °C, halved to −1 °C underground.
         if (inDungeon) altitudeDelta *= 0.5f; // Dungeons are thermally buffered
         breakdown.AltitudeDelta = altitudeDelta;
 
@@ -156,7 +156,7 @@ public static class AmbientTemperatureCalculator
 
     /// <summary>
     /// Calculates the total perceived player temperature, combining outdoor ambient,
-    /// dynamic multi-area dwelling thermal mass (hybrid graph), and portable fire sources.
+    /// dynamic multi-area dwelling thermal mass (hybrid graph), and fire sources.
     /// </summary>
     public static float Calculate(Player player, float dt, out AmbientThermalBreakdown breakdown)
     {
@@ -188,10 +188,10 @@ public static class AmbientTemperatureCalculator
             float groundOffset = GetGroundBiomeOffset(biomeBase);
             // Ground temperature keeps half the altitude and season terms. Time of day and weather
             // do not reach it.
-            float groundAltitudeDelta = altitudeDelta * 0.5f;
+            float subAltitudeDelta = altitudeDelta * 0.5f;
             float subSeasonDelta = season * 0.5f;
 
-            float groundTemp = biomeBase + groundOffset + groundAltitudeDelta + subSeasonDelta;
+            float groundTemp = biomeBase + groundOffset + subAltitudeDelta + subSeasonDelta;
             if (ModConfig.DebugFreezeAmbientTemp != null && ModConfig.DebugFreezeAmbientTemp.Value)
             {
                 // Under the debug freeze the ground follows the forced total, so the graph sees
@@ -424,9 +424,9 @@ public static class AmbientTemperatureCalculator
     // ── Fire / shelter warmth ─────────────────────────────────────────────────
 
     /// <summary>
-    /// Calculates warmth from the best portable fire source(s) using pure continuous linear-distance
-    /// perceived ramp to guarantee seamless 0-frame-jump comfort banner transitions, while maintaining
-    /// "Major Fire" warmth limits (+40°C) and indoor convection.
+    /// Calculates warmth from a held torch, nearby fires and heat areas, and tracked smelters:
+    /// radiance falls off quadratically within line of sight, convection linearly while sheltered,
+    /// sources add with diminishing returns, and the total is capped at +40°C.
     /// </summary>
     private static float CalculateFireWarmth(Player player, Vector3 playerPos, bool inShelter, out string fireDesc, out List<string> fireSources)
     {
@@ -461,7 +461,7 @@ public static class AmbientTemperatureCalculator
                 var area = effectAreas[i];
                 if (area == null) continue;
 
-                // Filter for Fire (1) or Heat (2) Warm/Heat effect areas
+                // Filter for Heat (1) or Fire (2) effect areas
                 if (((int)area.m_type & 1) == 0 && ((int)area.m_type & 2) == 0) continue;
 
                 // Exclude player's own status effect area or child areas
@@ -487,8 +487,8 @@ public static class AmbientTemperatureCalculator
                     if (hasWindmill || !ThermalMaterialDatabase.IsSmelterActive(smelter)) continue;
                 }
 
-                // Determine base warmth, thermal core threshold, and radiation threshold based on piece/area type (Unified Threshold Calibration)
-                float baseWarmth = 16f; // 8.0°C at 6m
+                // Determine base warmth and radius based on piece/area type
+                float baseWarmth = 16f;
                 float thermalRadius = 7.0f;
                 string customTag = "Campfire";
 
@@ -513,49 +513,49 @@ public static class AmbientTemperatureCalculator
                 // above.
                 if (areaObjName.Contains("blastfurnace"))
                 {
-                    baseWarmth = 28f;    // 14.0°C at 10m
+                    baseWarmth = 28f;
                     thermalRadius = 10.0f;
                     customTag = "Blast Furnace";
                 }
                 else if (areaObjName.Contains("smelter"))
                 {
-                    baseWarmth = 24f;    // 12.0°C at 9m
+                    baseWarmth = 24f;
                     thermalRadius = 9.0f;
                     customTag = "Smelter";
                 }
                 else if (areaObjName.Contains("kiln"))
                 {
-                    baseWarmth = 22f;    // 11.0°C at 8.5m
+                    baseWarmth = 22f;
                     thermalRadius = 8.5f;
                     customTag = "Charcoal Kiln";
                 }
                 else if (areaObjName.Contains("hearth"))
                 {
-                    baseWarmth = 24f;    // 12.0°C at 9m
+                    baseWarmth = 24f;
                     thermalRadius = 9.0f;
                     customTag = "Hearth";
                 }
                 else if (areaObjName.Contains("bonfire"))
                 {
-                    baseWarmth = 28f;    // 14.0°C at 11m
+                    baseWarmth = 28f;
                     thermalRadius = 11.0f;
                     customTag = "Bonfire";
                 }
                 else if (areaObjName.Contains("brazier"))
                 {
-                    baseWarmth = 6f;     // 3.0°C at 5m
+                    baseWarmth = 6f;
                     thermalRadius = 5.0f;
                     customTag = "Brazier";
                 }
                 else if (areaObjName.Contains("torch") || areaObjName.Contains("sconce"))
                 {
-                    baseWarmth = 3f;     // 1.5°C at 4m
+                    baseWarmth = 3f;
                     thermalRadius = 4.0f;
                     customTag = "Standing Torch";
                 }
                 else if (areaObjName.Contains("fire") || areaObjName.Contains("camp"))
                 {
-                    baseWarmth = 16f;    // 8.0°C at 7m
+                    baseWarmth = 16f;
                     thermalRadius = 7.0f;
                     customTag = "Campfire";
                 }
@@ -565,7 +565,7 @@ public static class AmbientTemperatureCalculator
                 Vector3 diff = (area.transform.position + Vector3.up * 0.35f) - playerWarmthPos;
                 float dist = diff.magnitude;
 
-                // 1. Direct Radiance (Decoupled Thermal Core factor)
+                // 1. Direct Radiance
                 float radianceWarmth = 0f;
                 if (dist <= thermalRadius)
                 {
@@ -593,7 +593,7 @@ public static class AmbientTemperatureCalculator
                     }
                 }
 
-                // 2. Enclosed Convection (Roof/Wall checks secondary trapping extended bubble)
+                // 2. Enclosed Convection
                 float convectionWarmth = 0f;
                 if (inShelter && dist <= 16f)
                 {
@@ -620,7 +620,7 @@ public static class AmbientTemperatureCalculator
             }
         }
 
-        // 2. Check custom tracked ThermalGraph vertices (e.g. Blast Furnaces, Smelters)
+        // 3. Check custom tracked ThermalGraph vertices (e.g. Blast Furnaces, Smelters)
         var activeHeatSources = ThermalGraphManager.Instance.TrackedHeatSources;
         if (activeHeatSources != null && activeHeatSources.Count > 0)
         {
@@ -649,7 +649,7 @@ public static class AmbientTemperatureCalculator
                 string sourceName = src.DisplayName;
 
                 // Determine base warmth and threshold
-                float sourceBaseWarmth = 22f; // 11.0°C at 8.5m
+                float sourceBaseWarmth = 22f;
                 float sourceThermalRadius = 8.5f;
                 string smelterTag = sourceName.ToLowerInvariant();
                 // "blast" is tested first because blast furnace names may also contain "smelter".
@@ -659,7 +659,7 @@ public static class AmbientTemperatureCalculator
                 Vector3 diff = src.Position - playerWarmthPos;
                 float dist = diff.magnitude;
 
-                // 1. Direct Radiance (Decoupled Thermal Core factor)
+                // 1. Direct Radiance
                 float radianceWarmth = 0f;
                 if (dist <= sourceThermalRadius)
                 {
@@ -681,7 +681,7 @@ public static class AmbientTemperatureCalculator
                     }
                 }
 
-                // 2. Enclosed Convection (Roof/Wall checks secondary trapping extended bubble)
+                // 2. Enclosed Convection
                 float convectionWarmth = 0f;
                 if (inShelter && dist <= 16f)
                 {

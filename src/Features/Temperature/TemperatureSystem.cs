@@ -160,7 +160,7 @@ namespace VikingClimate.Features.Temperature
             }
             else
             {
-                // 0.0 = asymmetric (ostrich), 1.0 = perfectly symmetric, >1.0 = ultra-elastic
+                // Exponent on |delta|: 1.0 = linear (Newton), below 1 flattens, above 1 steepens
                 float elasticity = ModConfig.ThermalGradientElasticity.Value;
 
                 // Non-linear velocity curve: amplitude = rate * (|delta|^elasticity) * sign(delta)
@@ -215,13 +215,13 @@ namespace VikingClimate.Features.Temperature
                 return ThermalStatusEffects.ChillyId; // Between 8 and comfortMin (can be 18 or custom min)
             }
 
-            // Heat Progression: Warm (> 32), Heat Exhaustion (> 35), Severe Hyperthermia (> 45), Catastrophic Scorching (> 55)
+            // Heat Progression: Warm (> 26), Heat Exhaustion (> 35), Severe Hyperthermia (> 45), Catastrophic Scorching (> 55)
             if (warmth > comfortMax)
             {
                 if (warmth > 55.0f) return ThermalStatusEffects.CatastrophicScorchingId;
                 if (warmth > 45.0f) return ThermalStatusEffects.SevereHyperthermiaId;
                 if (warmth > 35.0f) return ThermalStatusEffects.HeatExhaustionId;
-                return ThermalStatusEffects.WarmId; // Between comfortMax and 35 (can be 32 or custom max)
+                return ThermalStatusEffects.WarmId; // Between comfortMax and 35 (can be 26 or custom max)
             }
 
             // Neutral range

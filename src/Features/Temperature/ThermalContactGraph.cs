@@ -80,8 +80,8 @@ namespace VikingClimate.Features.Temperature
         public float CurrentTemperature { get; set; }
 
         /// <summary>
-        /// Temporary buffer for the unified-structure multi-pass tick solver. Computed contributions
-        /// across all contact faces are summed in DeltaEnergy before finalization (Flux / HeatCapacity).
+        /// Set alongside CurrentTemperature when a node is forced or snapped to its cluster's
+        /// equilibrium; the solver itself sums contact contributions in DeltaEnergy.
         /// </summary>
         public float NextTemperature { get; set; }
 

@@ -630,7 +630,7 @@ namespace VikingClimate.Features.Temperature
             if (wakeCycle)
             {
                 // Compute active fire contributions
-            UpdateDirectHeatForNode(node);
+                UpdateDirectHeatForNode(node);
 
                 // Wake the relaxation cycle to settle this piece
                 WakeCycle();

@@ -18,23 +18,23 @@ namespace VikingClimate.Features.Temperature
         public float TotalHeatCapacity;              // H_total - Summation of sensible heat capacities of all pieces
         public float TotalFireInflux;                // F_total - Summation of all internal flame barrel heat inputs (°C/s)
         public float TotalAirLossCoeff;              // ΣA - Summation of all outer wall draft loss coefficients
-        public float TotalAirGain;                   // ΣA * Tout - Summation of all outer wall draft gain terms
-        public float TotalAirLoss;                   // ΣA * μ - Summation of all outer wall draft loss terms
+        public float TotalAirGain;                   // ΣA * (Tout - μ) when outdoors is warmer, else 0 - outer wall draft gain
+        public float TotalAirLoss;                   // ΣA * (μ - Tout) when indoors is warmer, else 0 - outer wall draft loss
         /// <summary>
-        /// Example: influx 2, gain 5 (ΣA 0.5 times Tout 10), loss 7.5 (0.5 times μ 15) gives a net
-        /// flux of -0.5.
+        /// Example: influx 2, gain 0, loss 2.5 (ΣA 0.5 times μ 15 minus Tout 10) gives a net flux
+        /// of -0.5.
         /// </summary>
         public float NetFlux;                        // Net thermal heat flux F_net = TotalFireInflux + TotalAirGain - TotalAirLoss
         /// <summary>
-        /// Continuing the example, with a heat capacity of 100 the rate is -0.005 °C/s; a zero
-        /// capacity would make the division undefined.
+        /// Continuing the example, with a heat capacity of 100 the rate is 0.005 °C/s; the sign of
+        /// NetFlux gives the direction, and a zero capacity gives 0.
         /// </summary>
-        public float ExpectedRateOfChange;           // Expected rate of change dμ/dt = F_net / TotalHeatCapacity (°C/s)
+        public float ExpectedRateOfChange;           // Expected rate of change |dμ/dt| = |F_net| / TotalHeatCapacity (°C/s)
         /// <summary>
-        /// Continuing the example, (2 + 5) / 0.5 gives 14 °C, where the net flux reaches zero; a ΣA
-        /// of zero makes this undefined.
+        /// Continuing the example, 10 + 2 / 0.5 gives 14 °C, where the net flux reaches zero; a ΣA
+        /// of zero gives Tout.
         /// </summary>
-        public float ExpectedEquilibriumTemp;        // Expected stable equilibrium air temp μ_eq = (F_total + TotalAirGain) / ΣA (°C)
+        public float ExpectedEquilibriumTemp;        // Expected stable equilibrium air temp μ_eq = Tout + F_total / ΣA (°C)
 
         // Detailed composition inventory counters
         public int PieceCount;
@@ -80,7 +80,7 @@ namespace VikingClimate.Features.Temperature
         public float AveragePieceSurfaceTemp;
         public float GroundTemp;
 
-        // Overall AI outputs
+        // Player-facing outputs
         public float OutdoorAirTemp;
         public float DirectFlameWarmth;
         public float StructuralWarmth;

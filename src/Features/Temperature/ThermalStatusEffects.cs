@@ -126,7 +126,7 @@ namespace VikingClimate.Features.Temperature
 
         /// <summary>
         /// Reapplies current BepInEx configuration values into each status effect's blueprint list.
-        /// Safe to call after ModConfig Bind() or changeset reloads.
+        /// Safe to call after ModConfig Bind(), when a setting changes, or after a server config sync.
         /// </summary>
         public static void ReapplyConfigModifiers()
         {
