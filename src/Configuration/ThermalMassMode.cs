@@ -1,9 +1,3 @@
-using BepInEx.Configuration;
-using Jotunn.Managers;
-using UnityEngine;
-using VikingClimate.Core;
-using VikingClimate.Features.Temperature;
-
 namespace VikingClimate.Configuration
 {
     /// <summary>

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using VikingClimate.Configuration;
-using VikingClimate.Features.Temperature;
 
 namespace VikingClimate.Core
 {

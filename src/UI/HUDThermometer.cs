@@ -3,7 +3,6 @@ using BepInEx.Bootstrap;
 using UnityEngine;
 using UnityEngine.UI;
 using TMPro;
-using VikingClimate;
 using VikingClimate.Core;
 using VikingClimate.Configuration;
 using VikingClimate.Features.Temperature;

@@ -1,4 +1,3 @@
-using System;
 using VikingClimate.Configuration;
 using VikingClimate.Core;
 using UnityEngine;

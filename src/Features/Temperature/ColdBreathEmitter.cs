@@ -1,6 +1,3 @@
-using System;
-using HarmonyLib;
-using Jotunn.Managers;
 using UnityEngine;
 using VikingClimate.Configuration;
 using VikingClimate.Core;

@@ -1,10 +1,4 @@
 using System.Collections.Generic;
-using UnityEngine;
-using VikingClimate.Configuration;
-using VikingClimate.Core;
-using VikingClimate.Features.Temperature;
-using VikingClimate.Features.Temperature.Services;
-using VikingLib.StatusEffects;
 
 namespace VikingClimate.Features.Temperature
 {

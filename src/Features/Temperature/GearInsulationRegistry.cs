@@ -1,5 +1,3 @@
-using HarmonyLib;
-using UnityEngine;
 using System;
 using System.Collections.Generic;
 

@@ -1,6 +1,3 @@
-using HarmonyLib;
-using System.Collections.Generic;
-using System.Linq;
 using UnityEngine;
 using VikingClimate.Configuration;
 using VikingClimate.Core;

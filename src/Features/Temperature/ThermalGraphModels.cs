@@ -1,6 +1,4 @@
 using System.Collections.Generic;
-using UnityEngine;
-using VikingClimate.Configuration;
 
 namespace VikingClimate.Features.Temperature
 {

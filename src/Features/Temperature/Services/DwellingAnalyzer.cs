@@ -1,12 +1,8 @@
 using System;
 using System.Collections.Generic;
-using System.Runtime.CompilerServices;
 using System.Text;
-using BepInEx.Logging;
-using Jotunn.Managers;
 using UnityEngine;
 using VikingClimate.Configuration;
-using VikingClimate.Features.Temperature;
 
 namespace VikingClimate.Features.Temperature.Services
 {

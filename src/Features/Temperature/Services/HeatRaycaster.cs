@@ -1,4 +1,3 @@
-using BepInEx.Configuration;
 using System;
 using System.Collections.Generic;
 using UnityEngine;
