@@ -1,7 +1,6 @@
 // Stand-in for BepInEx 5's plugin loader (BepInEx.Bootstrap.Chainloader, BepInEx.PluginInfo): only
 // the table of loaded plugins, which the host fills (e.g. with Jotunn's GUID to mark it loaded).
 using System.Collections.Generic;
-using BepInEx.Bootstrap;
 
 namespace BepInEx
 {
